@@ -1,0 +1,3 @@
+namespace RecordKit.Internal.Input;
+
+internal readonly record struct KeyboardFocus(bool InCurrentProcess, nint Layout);

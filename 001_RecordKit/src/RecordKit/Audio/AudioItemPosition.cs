@@ -1,0 +1,7 @@
+namespace RecordKit.Internal;
+
+internal enum AudioItemPosition
+{
+    First,
+    Subsequent,
+}

@@ -1,0 +1,225 @@
+using System.Text.Json.Serialization;
+
+namespace RecordKit.Internal.Input;
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKCursorType>))]
+internal enum RKCursorType
+{
+    [JsonStringEnumMemberName("custom")]
+    Custom,
+    [JsonStringEnumMemberName("arrow")]
+    Arrow,
+    [JsonStringEnumMemberName("iBeam")]
+    IBeam,
+    [JsonStringEnumMemberName("crosshair")]
+    Crosshair,
+    [JsonStringEnumMemberName("closedHand")]
+    ClosedHand,
+    [JsonStringEnumMemberName("openHand")]
+    OpenHand,
+    [JsonStringEnumMemberName("pointingHand")]
+    PointingHand,
+    [JsonStringEnumMemberName("resizeLeft")]
+    ResizeLeft,
+    [JsonStringEnumMemberName("resizeRight")]
+    ResizeRight,
+    [JsonStringEnumMemberName("resizeLeftRight")]
+    ResizeLeftRight,
+    [JsonStringEnumMemberName("resizeUp")]
+    ResizeUp,
+    [JsonStringEnumMemberName("resizeDown")]
+    ResizeDown,
+    [JsonStringEnumMemberName("resizeUpDown")]
+    ResizeUpDown,
+    [JsonStringEnumMemberName("disappearingItem")]
+    DisappearingItem,
+    [JsonStringEnumMemberName("iBeamCursorForVerticalLayout")]
+    IBeamCursorForVerticalLayout,
+    [JsonStringEnumMemberName("operationNotAllowed")]
+    OperationNotAllowed,
+    [JsonStringEnumMemberName("dragLink")]
+    DragLink,
+    [JsonStringEnumMemberName("dragCopy")]
+    DragCopy,
+    [JsonStringEnumMemberName("contextualMenu")]
+    ContextualMenu,
+    [JsonStringEnumMemberName("wait")]
+    Wait,
+    [JsonStringEnumMemberName("appStarting")]
+    AppStarting,
+    [JsonStringEnumMemberName("help")]
+    Help,
+    [JsonStringEnumMemberName("sizeAll")]
+    SizeAll,
+    [JsonStringEnumMemberName("resizeNorthEastSouthWest")]
+    ResizeNorthEastSouthWest,
+    [JsonStringEnumMemberName("resizeNorthWestSouthEast")]
+    ResizeNorthWestSouthEast,
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKInputModifier>))]
+internal enum RKInputModifier
+{
+    [JsonStringEnumMemberName("capsLock")]
+    CapsLock,
+    [JsonStringEnumMemberName("shift")]
+    Shift,
+    [JsonStringEnumMemberName("control")]
+    Control,
+    [JsonStringEnumMemberName("option")]
+    Option,
+    [JsonStringEnumMemberName("command")]
+    Command,
+    [JsonStringEnumMemberName("function")]
+    Function,
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKKeyboardEventType>))]
+internal enum RKKeyboardEventType
+{
+    [JsonStringEnumMemberName("down")]
+    Down,
+    [JsonStringEnumMemberName("up")]
+    Up,
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKKeyboardKeyType>))]
+internal enum RKKeyboardKeyType
+{
+    [JsonStringEnumMemberName("character")]
+    Character,
+    [JsonStringEnumMemberName("escape")]
+    Escape,
+    [JsonStringEnumMemberName("delete")]
+    Delete,
+    [JsonStringEnumMemberName("tab")]
+    Tab,
+    [JsonStringEnumMemberName("return")]
+    Return,
+    [JsonStringEnumMemberName("space")]
+    Space,
+    [JsonStringEnumMemberName("leftArrow")]
+    LeftArrow,
+    [JsonStringEnumMemberName("rightArrow")]
+    RightArrow,
+    [JsonStringEnumMemberName("downArrow")]
+    DownArrow,
+    [JsonStringEnumMemberName("upArrow")]
+    UpArrow,
+    [JsonStringEnumMemberName("deleteForward")]
+    DeleteForward,
+    [JsonStringEnumMemberName("home")]
+    Home,
+    [JsonStringEnumMemberName("end")]
+    End,
+    [JsonStringEnumMemberName("pageUp")]
+    PageUp,
+    [JsonStringEnumMemberName("pageDown")]
+    PageDown,
+    [JsonStringEnumMemberName("clear")]
+    Clear,
+    [JsonStringEnumMemberName("f1")]
+    F1,
+    [JsonStringEnumMemberName("f2")]
+    F2,
+    [JsonStringEnumMemberName("f3")]
+    F3,
+    [JsonStringEnumMemberName("f4")]
+    F4,
+    [JsonStringEnumMemberName("f5")]
+    F5,
+    [JsonStringEnumMemberName("f6")]
+    F6,
+    [JsonStringEnumMemberName("f7")]
+    F7,
+    [JsonStringEnumMemberName("f8")]
+    F8,
+    [JsonStringEnumMemberName("f9")]
+    F9,
+    [JsonStringEnumMemberName("f10")]
+    F10,
+    [JsonStringEnumMemberName("f11")]
+    F11,
+    [JsonStringEnumMemberName("f12")]
+    F12,
+    [JsonStringEnumMemberName("f13")]
+    F13,
+    [JsonStringEnumMemberName("f14")]
+    F14,
+    [JsonStringEnumMemberName("f15")]
+    F15,
+    [JsonStringEnumMemberName("f16")]
+    F16,
+    [JsonStringEnumMemberName("f17")]
+    F17,
+    [JsonStringEnumMemberName("f18")]
+    F18,
+    [JsonStringEnumMemberName("f19")]
+    F19,
+    [JsonStringEnumMemberName("f20")]
+    F20,
+    [JsonStringEnumMemberName("f21")]
+    F21,
+    [JsonStringEnumMemberName("f22")]
+    F22,
+    [JsonStringEnumMemberName("f23")]
+    F23,
+    [JsonStringEnumMemberName("f24")]
+    F24,
+    [JsonStringEnumMemberName("printScreen")]
+    PrintScreen,
+    [JsonStringEnumMemberName("pause")]
+    Pause,
+    [JsonStringEnumMemberName("scrollLock")]
+    ScrollLock,
+    [JsonStringEnumMemberName("numLock")]
+    NumLock,
+    [JsonStringEnumMemberName("menu")]
+    Menu,
+    [JsonStringEnumMemberName("mediaPlayPause")]
+    MediaPlayPause,
+    [JsonStringEnumMemberName("mediaNext")]
+    MediaNext,
+    [JsonStringEnumMemberName("mediaPrevious")]
+    MediaPrevious,
+    [JsonStringEnumMemberName("mediaStop")]
+    MediaStop,
+    [JsonStringEnumMemberName("volumeUp")]
+    VolumeUp,
+    [JsonStringEnumMemberName("volumeDown")]
+    VolumeDown,
+    [JsonStringEnumMemberName("volumeMute")]
+    VolumeMute,
+    [JsonStringEnumMemberName("brightnessUp")]
+    BrightnessUp,
+    [JsonStringEnumMemberName("brightnessDown")]
+    BrightnessDown,
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKMouseButton>))]
+internal enum RKMouseButton
+{
+    [JsonStringEnumMemberName("primary")]
+    Primary,
+    [JsonStringEnumMemberName("secondary")]
+    Secondary,
+    [JsonStringEnumMemberName("center")]
+    Center,
+    [JsonStringEnumMemberName("other")]
+    Other,
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RKMouseEventType>))]
+internal enum RKMouseEventType
+{
+    [JsonStringEnumMemberName("down")]
+    Down,
+    [JsonStringEnumMemberName("up")]
+    Up,
+    [JsonStringEnumMemberName("moved")]
+    Moved,
+    [JsonStringEnumMemberName("dragged")]
+    Dragged,
+    [JsonStringEnumMemberName("cursorChanged")]
+    CursorChanged,
+}

@@ -1,0 +1,22 @@
+namespace RecordKit;
+
+public enum AbortReason
+{
+    Failed,
+    SourceDisconnected,
+    SourceSizeChanged,
+    HardwareEncoderStalled,
+    CameraFailed,
+    AudioFailed,
+    InsufficientDiskSpace,
+    ProcessingFailed,
+}
+
+public enum RecorderState
+{
+    Idle,
+    Starting,
+    Recording,
+    Stopping,
+    Aborted,
+}
