@@ -1,0 +1,8 @@
+namespace RecordKit.Recorders.Input;
+
+public enum KeystrokeMode
+{
+    Off,
+    ShortcutsOnly,
+    AllKeys,
+}
