@@ -182,7 +182,7 @@ internal static class InputHookInterop
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool PostThreadMessageW(uint idThread, uint msg, nint wParam, nint lParam);
 
-    [DllImport("user32.dll")]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern int ToUnicodeEx(uint wVirtKey, uint wScanCode, byte[] lpKeyState,
         [Out] char[] pwszBuff, int cchBuff, uint wFlags, nint dwhkl);
 
