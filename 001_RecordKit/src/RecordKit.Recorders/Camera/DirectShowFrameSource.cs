@@ -310,7 +310,7 @@ internal sealed class DirectShowFrameSource : IVideoFrameSource, IAsyncDisposabl
         if (decision.Overridden)
         {
             _logger.LogWarning("Camera clock OVERRIDDEN for '{Camera}': validation skipped, pinned to {Mode}{Note}. Clear it with `melrilia config delete cameraclock`.",
-                _cameraName, decision.Pinned, decision.Pinned == CameraClockMode.Camera && !decision.TrustsDevice
+                _cameraName, decision.Pinned, decision.Pinned == CameraClockMode.DeviceSystemRelative && !decision.TrustsDevice
                     ? " (device stamps no timestamps, using arrival anyway)" : "");
             return;
         }

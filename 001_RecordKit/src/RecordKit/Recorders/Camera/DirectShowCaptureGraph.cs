@@ -317,7 +317,7 @@ internal sealed class DirectShowCaptureGraph
     public static readonly TimeSpan StaleAfter = TimeSpan.FromSeconds(10);
 
     public static readonly SharedCaptureRegistry<DirectShowCaptureGraph> Registry = new(
-        teardown: graph => graph.Teardown(),
+        stop: graph => graph.Teardown(),
         stopTimeout: StopTimeout,
         buildTimeout: BuildTimeout);
 

@@ -178,7 +178,7 @@ namespace RecordKit.Recorders.Camera
 
             // Create segmenter to write MP4 segments directly to disk
             _videoSegmenter = new StreamSegmenter(_loggerFactory.CreateLogger<StreamSegmenter>().WithRole("camera"),
-                segmentTargetSeconds: 2, thirdPartyCompat: false);
+                targetSegmentSeconds: 2, forceSegmentOnDuration: false);
             _videoSegmenter.InitSegmentReady += OnVideoInitSegmentReady;
             _videoSegmenter.MediaSegmentReady += OnVideoMediaSegmentReady;
             var muxerOutput = _videoSegmenter.CreateInterceptStream();
@@ -188,16 +188,15 @@ namespace RecordKit.Recorders.Camera
             _videoEncoder = await VideoEncoderFactory.CreateAsync(
                 _loggerFactory,
                 muxerOutput,
-                sourceWidth: VideoWidth,
-                sourceHeight: VideoHeight,
-                encodeWidth: encodeWidth,
-                encodeHeight: encodeHeight,
+                inputWidth: VideoWidth,
+                inputHeight: VideoHeight,
+                outputWidth: encodeWidth,
+                outputHeight: encodeHeight,
                 fps: encoderFps,
                 bitrate: DirectMftVideoEncoder.PickCameraBitrate(encodeWidth, encodeHeight),
                 returnBuffer: FrameConverter.ReturnPooledArray,
-                muxSampleDurationTicks: 0, // wall-clock timestamps on every sample
-                encoderChoice: VideoEncoder,
-                roleLabel: "camera");
+                choice: VideoEncoder,
+                role: "camera");
 
             // Seed the ingestion-rate cap by encoder type when the caller didn't
             // set one, before any frame reaches the rate gate.
@@ -213,9 +212,9 @@ namespace RecordKit.Recorders.Camera
             _retimer = new RecordingTimelineBoundedRetimer<RefCounted<VideoFrame>>(
                 _timeline,
                 capacity: 3,
-                onEmit: OnRetimerEmit,
-                addRef: h => h.AddRef(),
-                release: h => h.Release());
+                handler: OnRetimerEmit,
+                onItemAddRef: h => h.AddRef(),
+                onItemDiscarded: h => h.Release());
             _frameSource.FrameCaptured += OnCameraFrameCaptured;
             _frameSource.CaptureFailed += OnCameraCaptureFailed;
 
@@ -388,8 +387,8 @@ namespace RecordKit.Recorders.Camera
                     _ => handle.Release());
             } else {
                 enc.WriteFrame(videoFrame.FrameData!, videoFrame.FrameDataLength, frameTicks,
-                    copyToPool: true,
-                    onProcessed: null);
+                    returnAfterUse: true,
+                    onConsumed: null);
                 handle.Release();
             }
             Interlocked.Increment(ref _framesSubmitted);
