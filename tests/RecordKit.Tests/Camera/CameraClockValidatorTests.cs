@@ -22,12 +22,12 @@ public class CameraClockValidatorTests
     };
 
     [Theory]
-    [InlineData(Clock.Steady, true, ClockRejection.None)]
-    [InlineData(Clock.Fast, false, ClockRejection.RateMismatch)]
-    [InlineData(Clock.Repeating, false, ClockRejection.NotAdvancing)]
-    [InlineData(Clock.Unstamped, false, ClockRejection.Unstamped)]
-    [InlineData(Clock.Wandering, false, ClockRejection.ErraticOffset)]
-    public void Verdict_follows_the_device_clock(Clock clock, bool trusted, ClockRejection rejection)
+    [InlineData(Clock.Steady, true, nameof(ClockRejection.None))]
+    [InlineData(Clock.Fast, false, nameof(ClockRejection.RateMismatch))]
+    [InlineData(Clock.Repeating, false, nameof(ClockRejection.NotAdvancing))]
+    [InlineData(Clock.Unstamped, false, nameof(ClockRejection.Unstamped))]
+    [InlineData(Clock.Wandering, false, nameof(ClockRejection.ErraticOffset))]
+    public void Verdict_follows_the_device_clock(Clock clock, bool trusted, string rejection)
     {
         var validator = new CameraClockValidator();
         var verdict = default(ClockVerdict);
@@ -39,6 +39,6 @@ public class CameraClockValidatorTests
 
         Assert.True(verdict.Decided);
         Assert.Equal(trusted, verdict.Trusted);
-        Assert.Equal(rejection, verdict.Rejection);
+        Assert.Equal(Enum.Parse<ClockRejection>(rejection), verdict.Rejection);
     }
 }

@@ -14,20 +14,20 @@ public class CameraFormatBlocklistTests
         CameraFormatBlocklist.JudgeAndApply(NullLogger.Instance, camera, "Test Camera", subtype, frames, code, "failed", "test capture");
 
     [Theory]
-    [InlineData("MJPG", 0L, Timeout, null, false, FormatFailureVerdict.Block)]
-    [InlineData("MJPG", 0L, 0xC00D36B4u, null, false, FormatFailureVerdict.Block)]        // busy code still counted
-    [InlineData("MJPG", 12L, Timeout, null, false, FormatFailureVerdict.None)]            // it delivered frames
-    [InlineData("MJPG", 0L, 0xC00D3EA2u, null, false, FormatFailureVerdict.None)]         // device lost
-    [InlineData("MJPG", 0L, 0x80070005u, null, false, FormatFailureVerdict.None)]         // access denied
-    [InlineData("MJPG", 0L, Timeout, "camera in use", false, FormatFailureVerdict.None)]
-    [InlineData("MJPG", 0L, Timeout, null, true, FormatFailureVerdict.None)]              // already blocked
-    [InlineData("NV12", 0L, Timeout, null, true, FormatFailureVerdict.Unblock)]
-    [InlineData("NV12", 0L, Timeout, null, false, FormatFailureVerdict.None)]
-    [InlineData(null, 0L, Timeout, null, false, FormatFailureVerdict.None)]
+    [InlineData("MJPG", 0L, Timeout, null, false, nameof(FormatFailureVerdict.Block))]
+    [InlineData("MJPG", 0L, 0xC00D36B4u, null, false, nameof(FormatFailureVerdict.Block))]        // busy code still counted
+    [InlineData("MJPG", 12L, Timeout, null, false, nameof(FormatFailureVerdict.None))]            // it delivered frames
+    [InlineData("MJPG", 0L, 0xC00D3EA2u, null, false, nameof(FormatFailureVerdict.None))]         // device lost
+    [InlineData("MJPG", 0L, 0x80070005u, null, false, nameof(FormatFailureVerdict.None))]         // access denied
+    [InlineData("MJPG", 0L, Timeout, "camera in use", false, nameof(FormatFailureVerdict.None))]
+    [InlineData("MJPG", 0L, Timeout, null, true, nameof(FormatFailureVerdict.None))]              // already blocked
+    [InlineData("NV12", 0L, Timeout, null, true, nameof(FormatFailureVerdict.Unblock))]
+    [InlineData("NV12", 0L, Timeout, null, false, nameof(FormatFailureVerdict.None))]
+    [InlineData(null, 0L, Timeout, null, false, nameof(FormatFailureVerdict.None))]
     public void Judges_which_failures_count_against_mjpg(
-        string? subtype, long frames, uint code, string? message, bool blocked, FormatFailureVerdict expected)
+        string? subtype, long frames, uint code, string? message, bool blocked, string expected)
     {
-        Assert.Equal(expected, CameraFormatBlocklist.JudgeFailure(subtype, frames, code, message, blocked));
+        Assert.Equal(Enum.Parse<FormatFailureVerdict>(expected), CameraFormatBlocklist.JudgeFailure(subtype, frames, code, message, blocked));
     }
 
     [Fact]
