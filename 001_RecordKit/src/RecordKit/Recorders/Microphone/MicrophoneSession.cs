@@ -128,7 +128,7 @@ internal sealed class MicrophoneSession : IDisposable
 
         _audioFormat = new AudioFormat((int)encoderSampleRate, (int)channels, 16);
         _audioStream = new RecordingTimelineBoundedAudioStream(
-            _timeline!, 3, OnAudioStreamEmit);
+            _timeline!.Value, 3, OnAudioStreamEmit);
 
         _gapFiller = FillCaptureGaps
             ? new AudioGapFiller(_loggerFactory.CreateLogger<AudioGapFiller>().WithRole("mic"), null, LogLevel.Warning, null, null)

@@ -127,12 +127,12 @@ internal sealed partial class SystemAudioSession : IDisposable
         // Use the same timeline as video to avoid offset issues.
         var timeline = _timeline;
         _audioFormat = new Internal.AudioFormat((int)encoderSampleRate, (int)channels, 16);
-        _audioStream = new RecordingTimelineBoundedAudioStream(timeline, chunkSeconds: 3.0,
-            emit: OnAudioStreamEmit);
+        _audioStream = new RecordingTimelineBoundedAudioStream(timeline, capacity: 3,
+            handler: OnAudioStreamEmit);
         _lastArrival = Stopwatch.GetElapsedTime(0);
         _gapFiller = FillCaptureGaps
             ? new AudioGapFiller(_loggerFactory.CreateLogger<AudioGapFiller>().WithRole("sysaudio"),
-                firstExpected: _lastArrival)
+                startTime: _lastArrival)
             : null;
 
         // WASAPI loopback: capture events don't fire during silence, need
@@ -306,8 +306,8 @@ internal sealed partial class SystemAudioSession : IDisposable
     {
         _audioSegmentWriter ??= new BackgroundFileWriter(
             _logger,
-            onWritten: path => FileWritten?.Invoke(this, path),
-            onFailed: f => WriteFailed?.Invoke(this, new WriteFailedEventArgs(f.Path, f.Exception, f.IsDiskFull)));
+            onFileWritten: path => FileWritten?.Invoke(this, path),
+            onWriteFailed: f => WriteFailed?.Invoke(this, new WriteFailedEventArgs(f.Path, f.Exception, f.IsDiskFull)));
     }
 
     public void WritePlaylist()

@@ -86,62 +86,18 @@ internal sealed class SystemAudioSource : IDisposable
                 CLSCTX.CLSCTX_ALL, IntPtr.Zero, out var loopbackClientObj);
             _loopbackClient = (IAudioClient)loopbackClientObj;
 
-            // Get mix format
-            _loopbackClient.GetMixFormat(out var formatPtr);
-            try
-            {
-                var waveFormat = Marshal.PtrToStructure<WAVEFORMATEX>(formatPtr);
-                _logger.LogInformation("System audio WASAPI mix format: {Rate}Hz, {Ch}ch, {Bits}bit, tag={Tag}",
-                    waveFormat.nSamplesPerSec, waveFormat.nChannels, waveFormat.wBitsPerSample, waveFormat.wFormatTag);
-
-                _sampleRate = waveFormat.nSamplesPerSec;
-                _srcChannels = waveFormat.nChannels;          // actual endpoint channels (may be 6 for 5.1)
-                _srcBytesPerSample = (uint)(waveFormat.wBitsPerSample / 8);
-                // Capped at 2: the rest of the pipeline (WAV/fMP4 writer, 2ch AAC
-                // encoder, player) assumes stereo interleave. We keep the first 2
-                // source channels as-is (e.g. L/R of 5.1) — NO downmix/remix, so
-                // dialog/centre channels are dropped silently rather than mixed in.
-                _channels = Math.Min(2u, _srcChannels);
-                if (_channels != _srcChannels)
-                    _logger.LogWarning(
-                        "System audio endpoint has {SourceChannels} channels; output is capped at 2 (keeping the first 2, e.g. front L/R — extra/centre channels are dropped).",
-                        _srcChannels);
-
-                // WASAPI loopback uses Float32 (format tag 3 or extensible 0xFFFE with Float32 subtype)
-                // Some systems report format tag 1 (PCM) even for loopback
-                bool isFloat32 = waveFormat.wBitsPerSample == 32;
-                bool isInt16 = waveFormat.wBitsPerSample == 16 && waveFormat.wFormatTag == 1;
-
-                // Also check extensible format
-                if (waveFormat.wFormatTag == 0xFFFE) // WAVE_FORMAT_EXTENSIBLE
-                {
-                    isFloat32 = waveFormat.wBitsPerSample == 32;
-                    isInt16 = waveFormat.wBitsPerSample == 16;
-                }
-
-                if (!isFloat32 && !isInt16)
-                    throw new NotSupportedException(
-                        $"Unsupported WASAPI loopback mix format: {waveFormat.wBitsPerSample}-bit, tag=0x{waveFormat.wFormatTag:X4}");
-
-                // Guard against a zero channel count or sample rate, which would
-                // break the capture thread's buffer arithmetic.
-                if (_srcChannels == 0 || _sampleRate == 0)
-                    throw new NotSupportedException(
-                        $"Invalid WASAPI loopback mix format: {_sampleRate}Hz, {_srcChannels}ch");
-
-                // Loopback MUST use the mix format; let WASAPI choose it.
-                _loopbackClient.Initialize(
-                    AUDCLNT_SHAREMODE.AUDCLNT_SHAREMODE_SHARED,
-                    AUDCLNT_STREAMFLAGS.AUDCLNT_STREAMFLAGS_LOOPBACK,
-                    hnsBufferDuration: 10000000,
-                    hnsPeriodicity: 0,
-                    formatPtr,
-                    IntPtr.Zero);
-            }
-            finally
-            {
-                Marshal.FreeCoTaskMem(formatPtr);
-            }
+            // Loopback MUST use the mix format; let WASAPI choose it.
+            (_sampleRate, _srcChannels, _srcBytesPerSample) = WasapiSharedCapture.Initialize(
+                _loopbackClient, AUDCLNT_STREAMFLAGS.AUDCLNT_STREAMFLAGS_LOOPBACK, _logger);
+            // Capped at 2: the rest of the pipeline (WAV/fMP4 writer, 2ch AAC
+            // encoder, player) assumes stereo interleave. We keep the first 2
+            // source channels as-is (e.g. L/R of 5.1) — NO downmix/remix, so
+            // dialog/centre channels are dropped silently rather than mixed in.
+            _channels = Math.Min(2u, _srcChannels);
+            if (_channels != _srcChannels)
+                _logger.LogWarning(
+                    "System audio endpoint has {SourceChannels} channels; output is capped at 2 (keeping the first 2, e.g. front L/R — extra/centre channels are dropped).",
+                    _srcChannels);
 
             Format = new AudioFormat
             {
@@ -336,25 +292,8 @@ internal sealed class SystemAudioSource : IDisposable
                 // SILENT = the driver flag that lets a capture client skip writing
                 // a zeroed buffer.
                 bool silent = (flags & 2) != 0;
-                byte[] outputData;
-
-                if (silent)
-                {
-                    // The position still stands, so the stream does not jump.
-                    outputData = new byte[numFramesRead * _channels * 2]; // zeroed
-                }
-                else
-                {
-                    int nativeBytes = (int)(numFramesRead * _srcChannels * _srcBytesPerSample);
-                    var nativeData = new byte[nativeBytes];
-                    Marshal.Copy(buffer, nativeData, 0, nativeBytes);
-
-                    // 4 bytes per sample is Float32, otherwise Int16; both end up
-                    // as Int16 with at most 2 channels.
-                    outputData = _srcBytesPerSample == 4
-                        ? Internal.Interop.WasapiPcmConverter.ExtractChannelsFloat32ToInt16(nativeData, (int)numFramesRead, _srcChannels, _channels)
-                        : Internal.Interop.WasapiPcmConverter.ExtractChannelsInt16(nativeData, (int)numFramesRead, _srcChannels, _channels);
-                }
+                byte[] outputData = WasapiSharedCapture.ReadPacket(
+                    buffer, numFramesRead, silent, _srcChannels, _srcBytesPerSample, _channels);
 
                 var audioData = new SystemAudioData
                 {
