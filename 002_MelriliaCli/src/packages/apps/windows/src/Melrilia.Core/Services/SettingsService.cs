@@ -1,15 +1,23 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using RecordKit.Sources;
 
 namespace Melrilia.Core.Services;
 
 /// <summary>
 /// The app's settings: one JSON object in LocalApplicationData/Melrilia/settings.json,
-/// read and written by <c>melrilia config</c>.
+/// read and written by <c>melrilia config</c>. It also keeps RecordKit's recently used sources.
 /// </summary>
-public sealed class SettingsService
+public sealed class SettingsService : IPreferenceStore
 {
+    private const string RecentCamerasKey = "recentcameras";
+    private const string RecentMicrophonesKey = "recentmicrophones";
+    private const string RecentDisplaysKey = "recentdisplays";
+
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
+
+    // camelCase: recentdisplays holds [{"id": ..., "serialNumber": ...}].
+    private static readonly JsonSerializerOptions PreferenceOptions = new(JsonSerializerDefaults.Web);
 
     public SettingsService(string? filePath = null)
     {
@@ -40,6 +48,18 @@ public sealed class SettingsService
     }
 
     public void Reset() => File.Delete(FilePath);
+
+    public IReadOnlyList<string>? ReadCameraIds() => ReadPreference<List<string>>(RecentCamerasKey);
+
+    public void WriteCameraIds(IReadOnlyList<string> ids) => WritePreference(RecentCamerasKey, ids);
+
+    public IReadOnlyList<string>? ReadMicrophoneIds() => ReadPreference<List<string>>(RecentMicrophonesKey);
+
+    public void WriteMicrophoneIds(IReadOnlyList<string> ids) => WritePreference(RecentMicrophonesKey, ids);
+
+    public IReadOnlyList<DisplayPreference>? ReadDisplayPreferences() => ReadPreference<List<DisplayPreference>>(RecentDisplaysKey);
+
+    public void WriteDisplayPreferences(IReadOnlyList<DisplayPreference> prefs) => WritePreference(RecentDisplaysKey, prefs);
 
     /// <summary>
     /// Runs <c>melrilia config &lt;verb&gt; [key] [value]</c>. <paramref name="commandLine"/> is
@@ -76,6 +96,12 @@ public sealed class SettingsService
                 return null;
         }
     }
+
+    private T? ReadPreference<T>(string key) where T : class =>
+        Load()[key]?.Deserialize<T>(PreferenceOptions);
+
+    private void WritePreference<T>(string key, T value) =>
+        Set(key, JsonSerializer.SerializeToNode(value, PreferenceOptions));
 
     private JsonObject Load() => File.Exists(FilePath)
         ? JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject ?? new JsonObject()
