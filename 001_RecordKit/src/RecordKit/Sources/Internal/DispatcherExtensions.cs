@@ -13,7 +13,7 @@ internal static class DispatcherExtensions
         bool queued = dispatcher.TryEnqueue(() =>
         {
             try { action(); }
-            catch (Exception ex) { logger.LogError(ex, "{Context} threw", context); }
+            catch (Exception ex) { logger.LogWarning(ex, "{Context} threw", context); }
         });
         if (!queued)
             logger.LogWarning("{Context}: DispatcherQueue.TryEnqueue returned false; action dropped", context);
@@ -28,7 +28,7 @@ internal static class DispatcherExtensions
         if (owner is null || owner.HasThreadAccess)
         {
             try { action(); }
-            catch (Exception ex) { logger.LogError(ex, "{Context} threw", context); }
+            catch (Exception ex) { logger.LogWarning(ex, "{Context} threw", context); }
             return;
         }
 
@@ -36,7 +36,7 @@ internal static class DispatcherExtensions
         bool queued = owner.TryEnqueue(() =>
         {
             try { action(); }
-            catch (Exception ex) { logger.LogError(ex, "{Context} threw", context); }
+            catch (Exception ex) { logger.LogWarning(ex, "{Context} threw", context); }
             finally { done.Set(); }
         });
         if (!queued)
