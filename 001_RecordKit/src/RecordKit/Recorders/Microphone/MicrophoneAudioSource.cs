@@ -70,7 +70,7 @@ internal sealed class MicrophoneAudioSource : IAsyncDisposable
         {
             // The recorder knows the microphone by its DeviceInformation id; Core Audio by the
             // endpoint id inside it.
-            var endpointId = EndpointNameReader.Read(mic.Id).Endpoint;
+            var endpointId = EndpointNameReader.EndpointIdOf(mic.Id);
             var deviceEnumerator = (IMMDeviceEnumerator)new RecordKit.Sources.Internal.MMDeviceEnumeratorComObject();
             deviceEnumerator.GetDevice(endpointId, out var captureDevice);
 
