@@ -199,7 +199,7 @@ public sealed class StreamSegmenter : IDisposable
         Array.Copy(mdatBytes, 0, combined, fixedMoof.Length, mdatBytes.Length);
         _pendingMoof = null;
 
-        bool shouldFlush = _aggregatedDurationSec >= _targetSegmentSeconds;
+        bool shouldFlush = _aggregatedDurationSec >= _targetSegmentSeconds * 0.95; // fragments just under the target (timescale rounding, timestamp jitter) reach it
         if (_forceSegmentOnDuration)
         {
             if (_aggregationBuffer.Length > 0 && shouldFlush)

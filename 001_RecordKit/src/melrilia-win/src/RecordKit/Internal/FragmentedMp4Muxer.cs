@@ -186,25 +186,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
 
         // Fragment bookkeeping.
         _fragmentSequenceNumber++;
-        var moof = BuildMoof(durations);
-        var mdatPayloadSize = 0L;
-        for (int i = 0; i < count; i++)
-            mdatPayloadSize += _currentFragmentSamples[i].NalData.Length;
-        var mdatSize = 8L + mdatPayloadSize;
-
-        // Write out moof + mdat.
-        using var ms = new MemoryStream(moof.Length + (int)mdatSize);
-        ms.Write(moof);
-        WriteUInt32(ms, (uint)mdatSize);
-        WriteFourcc(ms, "mdat");
-        for (int i = 0; i < count; i++)
-        {
-            var nal = _currentFragmentSamples[i].NalData;
-            ms.Write(nal, 0, nal.Length);
-        }
-
-        var bytes = ms.ToArray();
-        _output.Write(bytes, 0, bytes.Length);
+        WriteFragment(_output, _fragmentSequenceNumber, _baseMediaDecodeTime, _currentFragmentSamples, durations);
 
         // Advance _baseMediaDecodeTime by the sum of the sample durations just written, so the
         // next fragment's tfdt follows on exactly.
@@ -217,7 +199,32 @@ public sealed class FragmentedMp4Muxer : IDisposable
         _currentFragmentSamples.Clear();
     }
 
-    private byte[] BuildMoof(uint[] durations)
+    /// <summary>Writes one moof + mdat in a single Write, so the segmenter always sees the moof whole.</summary>
+    internal static void WriteFragment(Stream output, uint sequenceNumber, long baseMediaDecodeTime, IReadOnlyList<Sample> samples, uint[] durations)
+    {
+        var count = samples.Count;
+        var moof = BuildMoof(sequenceNumber, baseMediaDecodeTime, samples, durations);
+        var mdatPayloadSize = 0L;
+        for (int i = 0; i < count; i++)
+            mdatPayloadSize += samples[i].NalData.Length;
+        var mdatSize = 8L + mdatPayloadSize;
+
+        // Write out moof + mdat.
+        using var ms = new MemoryStream(moof.Length + (int)mdatSize);
+        ms.Write(moof);
+        WriteUInt32(ms, (uint)mdatSize);
+        WriteFourcc(ms, "mdat");
+        for (int i = 0; i < count; i++)
+        {
+            var nal = samples[i].NalData;
+            ms.Write(nal, 0, nal.Length);
+        }
+
+        var bytes = ms.ToArray();
+        output.Write(bytes, 0, bytes.Length);
+    }
+
+    private static byte[] BuildMoof(uint sequenceNumber, long baseMediaDecodeTime, IReadOnlyList<Sample> samples, uint[] durations)
     {
         using var fragmentMs = new MemoryStream();
 
@@ -225,15 +232,15 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteUInt32(fragmentMs, 0);
         WriteFourcc(fragmentMs, "moof");
 
-        WriteMfhd(fragmentMs);
+        WriteMfhd(fragmentMs, sequenceNumber);
 
         var trafStart = fragmentMs.Position;
         WriteUInt32(fragmentMs, 0);
         WriteFourcc(fragmentMs, "traf");
 
         WriteTfhd(fragmentMs);
-        WriteTfdt(fragmentMs);
-        var trunOffsetPos = WriteTrun(fragmentMs, durations);
+        WriteTfdt(fragmentMs, baseMediaDecodeTime);
+        var trunOffsetPos = WriteTrun(fragmentMs, samples, durations);
 
         var trafEnd = fragmentMs.Position;
         fragmentMs.Position = trafStart;
@@ -255,11 +262,11 @@ public sealed class FragmentedMp4Muxer : IDisposable
         return fragmentMs.ToArray();
     }
 
-    private void WriteMfhd(Stream parent)
+    private static void WriteMfhd(Stream parent, uint sequenceNumber)
     {
         var body = new MemoryStream();
         WriteUInt32(body, 0); // version + flags
-        WriteUInt32(body, _fragmentSequenceNumber);
+        WriteUInt32(body, sequenceNumber);
         WriteBox(parent, "mfhd", body.ToArray());
     }
 
@@ -273,26 +280,26 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, "tfhd", body.ToArray());
     }
 
-    private void WriteTfdt(Stream parent)
+    private static void WriteTfdt(Stream parent, long baseMediaDecodeTime)
     {
         var body = new MemoryStream();
         WriteUInt32(body, 0x01000000); // version=1
-        WriteUInt64(body, (ulong)_baseMediaDecodeTime);
+        WriteUInt64(body, (ulong)baseMediaDecodeTime);
         WriteBox(parent, "tfdt", body.ToArray());
     }
 
-    private long WriteTrun(Stream parent, uint[] durations)
+    private static long WriteTrun(Stream parent, IReadOnlyList<Sample> samples, uint[] durations)
     {
         var body = new MemoryStream();
         // version=0, flags = data_offset(0x000001) + sample_duration(0x000100) + sample_size(0x000200) + sample_flags(0x000400) = 0x701
         WriteUInt32(body, 0x00000701u);
-        WriteUInt32(body, (uint)_currentFragmentSamples.Count);
+        WriteUInt32(body, (uint)samples.Count);
         var dataOffsetPos = body.Position;
         WriteUInt32(body, 0); // placeholder — caller patches once moof size is known
 
-        for (int i = 0; i < _currentFragmentSamples.Count; i++)
+        for (int i = 0; i < samples.Count; i++)
         {
-            var sample = _currentFragmentSamples[i];
+            var sample = samples[i];
             WriteUInt32(body, durations[i]);
             WriteUInt32(body, (uint)sample.NalData.Length);
             WriteUInt32(body, sample.IsKeyframe ? SampleFlagsKeyframe : SampleFlagsNonKeyframe);
@@ -305,7 +312,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
 
     // ----- Init segment builder -----
 
-    private static void WriteFtyp(Stream fs)
+    internal static void WriteFtyp(Stream fs)
     {
         var body = new MemoryStream();
         WriteFourcc(body, "isom");       // major brand
@@ -324,7 +331,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
     private void WriteMoov(Stream fs)
     {
         var bodyMs = new MemoryStream();
-        WriteMvhd(bodyMs);
+        WriteMvhd(bodyMs, VideoTimescale);
         WriteTrak(bodyMs);
         WriteMvex(bodyMs);
         WriteUdta(bodyMs);
@@ -375,14 +382,14 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, "udta", udtaBody.ToArray());
     }
 
-    private void WriteMvhd(Stream parent)
+    internal static void WriteMvhd(Stream parent, uint timescale)
     {
         var nowMp4 = Mp4Now();
         var body = new MemoryStream();
         WriteUInt32(body, 0); // version + flags
         WriteUInt32(body, nowMp4);
         WriteUInt32(body, nowMp4);
-        WriteUInt32(body, VideoTimescale);
+        WriteUInt32(body, timescale);
         WriteUInt32(body, 0); // duration — fragmented content reads duration via mvex/trex
         WriteUInt32(body, 0x00010000); // rate 1.0
         WriteUInt16(body, 0x0100); // volume 1.0
@@ -399,13 +406,13 @@ public sealed class FragmentedMp4Muxer : IDisposable
     {
         var bodyMs = new MemoryStream();
 
-        WriteTkhd(bodyMs);
+        WriteTkhd(bodyMs, 0, _width, _height);
         WriteMdia(bodyMs);
 
         WriteBox(parent, "trak", bodyMs.ToArray());
     }
 
-    private void WriteTkhd(Stream parent)
+    internal static void WriteTkhd(Stream parent, ushort volume, int width, int height)
     {
         var nowMp4 = Mp4Now();
         var body = new MemoryStream();
@@ -419,11 +426,11 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteUInt32(body, 0); // reserved
         WriteUInt16(body, 0); // layer
         WriteUInt16(body, 0); // alternate_group
-        WriteUInt16(body, 0); // volume
+        WriteUInt16(body, volume); // volume
         WriteUInt16(body, 0); // reserved
         WriteMatrix(body);
-        WriteUInt32(body, (uint)(_width << 16)); // width fixed-point
-        WriteUInt32(body, (uint)(_height << 16)); // height fixed-point
+        WriteUInt32(body, (uint)(width << 16)); // width fixed-point
+        WriteUInt32(body, (uint)(height << 16)); // height fixed-point
         WriteBox(parent, "tkhd", body.ToArray());
     }
 
@@ -431,37 +438,37 @@ public sealed class FragmentedMp4Muxer : IDisposable
     {
         var bodyMs = new MemoryStream();
 
-        WriteMdhd(bodyMs);
-        WriteHdlr(bodyMs);
+        WriteMdhd(bodyMs, VideoTimescale);
+        WriteHdlr(bodyMs, "vide", "VideoHandler\0");
         WriteMinf(bodyMs);
 
         WriteBox(parent, "mdia", bodyMs.ToArray());
     }
 
-    private void WriteMdhd(Stream parent)
+    internal static void WriteMdhd(Stream parent, uint timescale)
     {
         var nowMp4 = Mp4Now();
         var body = new MemoryStream();
         WriteUInt32(body, 0); // version + flags
         WriteUInt32(body, nowMp4);
         WriteUInt32(body, nowMp4);
-        WriteUInt32(body, VideoTimescale);
+        WriteUInt32(body, timescale);
         WriteUInt32(body, 0); // duration
         WriteUInt16(body, 0x55C4); // language='und'
         WriteUInt16(body, 0); // reserved
         WriteBox(parent, "mdhd", body.ToArray());
     }
 
-    private static void WriteHdlr(Stream parent)
+    internal static void WriteHdlr(Stream parent, string handlerType, string name)
     {
         var body = new MemoryStream();
         WriteUInt32(body, 0); // version + flags
         WriteUInt32(body, 0); // pre_defined
-        WriteFourcc(body, "vide"); // handler type
+        WriteFourcc(body, handlerType); // handler type
         WriteUInt32(body, 0); // reserved[0]
         WriteUInt32(body, 0); // reserved[1]
         WriteUInt32(body, 0); // reserved[2]
-        var nameBytes = Encoding.UTF8.GetBytes("VideoHandler\0");
+        var nameBytes = Encoding.UTF8.GetBytes(name);
         body.Write(nameBytes, 0, nameBytes.Length);
         WriteBox(parent, "hdlr", body.ToArray());
     }
@@ -488,7 +495,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, "vmhd", body.ToArray());
     }
 
-    private static void WriteDinf(Stream parent)
+    internal static void WriteDinf(Stream parent)
     {
         var bodyMs = new MemoryStream();
         var drefBody = new MemoryStream();
@@ -644,7 +651,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, "btrt", body.ToArray());
     }
 
-    private static void WriteEmpty(Stream parent, string fourcc)
+    internal static void WriteEmpty(Stream parent, string fourcc)
     {
         var body = new MemoryStream();
         WriteUInt32(body, 0);
@@ -652,7 +659,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, fourcc, body.ToArray());
     }
 
-    private static void WriteEmptyStsz(Stream parent)
+    internal static void WriteEmptyStsz(Stream parent)
     {
         var body = new MemoryStream();
         WriteUInt32(body, 0);
@@ -661,7 +668,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         WriteBox(parent, "stsz", body.ToArray());
     }
 
-    private void WriteMvex(Stream parent)
+    internal static void WriteMvex(Stream parent)
     {
         var bodyMs = new MemoryStream();
         WriteTrex(bodyMs);
@@ -689,20 +696,20 @@ public sealed class FragmentedMp4Muxer : IDisposable
         return (uint)sec;
     }
 
-    private static void WriteBox(Stream parent, string fourcc, byte[] body)
+    internal static void WriteBox(Stream parent, string fourcc, byte[] body)
     {
         WriteUInt32(parent, (uint)(8 + body.Length));
         WriteFourcc(parent, fourcc);
         parent.Write(body, 0, body.Length);
     }
 
-    private static void WriteFourcc(Stream s, string fourcc)
+    internal static void WriteFourcc(Stream s, string fourcc)
     {
         var data = Encoding.ASCII.GetBytes(fourcc);
         s.Write(data, 0, 4);
     }
 
-    private static void WriteUInt16(Stream s, ushort v)
+    internal static void WriteUInt16(Stream s, ushort v)
     {
         Span<byte> buf = stackalloc byte[2];
         BinaryPrimitives.WriteUInt16BigEndian(buf, v);
@@ -717,7 +724,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         return sorted[(count - 1) / 2];
     }
 
-    private static void WriteUInt32(Stream s, uint v)
+    internal static void WriteUInt32(Stream s, uint v)
     {
         Span<byte> buf = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(buf, v);
@@ -739,7 +746,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
     }
 
     /// <summary>A single sample: NAL data + capture PTS in 100ns ticks.</summary>
-    private readonly struct Sample
+    internal readonly struct Sample
     {
         public byte[] NalData { get; }
         public long PtsTicks { get; }

@@ -1,0 +1,6 @@
+namespace RecordKit.Recorders;
+
+/// <summary>Marks the per-source recording sessions (camera, screen).</summary>
+internal interface IRecordingSession
+{
+}
