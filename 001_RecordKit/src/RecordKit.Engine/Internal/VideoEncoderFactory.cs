@@ -17,12 +17,12 @@ public static class VideoEncoderFactory
     )
     {
         var log = loggerFactory.CreateLogger("RecordKit.VideoEncoderFactory").WithRole(role);
-        var wantsHardware = choice is VideoEncoderChoice.TryHardware or VideoEncoderChoice.RequireHardware;
+        var wantsHardware = choice is VideoEncoderChoice.HevcHardware or VideoEncoderChoice.H264Hardware;
         // The role is passed on to the encoders' loggers, so their log lines name it too.
         if (wantsHardware)
         {
-            var codec = choice == VideoEncoderChoice.TryHardware
-                ? VideoCodec.H264Baseline
+            var codec = choice == VideoEncoderChoice.HevcHardware
+                ? VideoCodec.Hevc
                 : VideoCodec.H264;
             var hw = new MfSinkWriterVideoEncoder(
                 loggerFactory.CreateLogger<MfSinkWriterVideoEncoder>().WithRole(role),

@@ -5,6 +5,7 @@ internal enum ItemPosition
     First,
     Subsequent,
     SubsequentRepeat,
+    Last,
 }
 
 internal enum TimelineItemPosition

@@ -333,7 +333,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
     private void WorkerLoop()
     {
-        MediaFoundationInterop.MFStartup();
+        MediaFoundationInterop.MFStartup(MediaFoundationInterop.MF_VERSION, MediaFoundationInterop.MFSTARTUP_FULL);
         try
         {
             while (true)

@@ -285,7 +285,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         outType.SetGUID(MediaFoundationGuids.MF_MT_SUBTYPE,
             isHevc ? MFVideoFormat_HEVC : MediaFoundationGuids.MFVideoFormat_H264);
         outType.SetUINT32(MediaFoundationGuids.MF_MT_AVG_BITRATE, bitrate);
-        outType.SetUINT32(MediaFoundationGuids.MF_MT_INTERLACE_MODE, (uint)MfInterlaceMode.MFVideoInterlace_Progressive);
+        outType.SetUINT32(MediaFoundationGuids.MF_MT_INTERLACE_MODE, MediaFoundationInterop.MFVideoInterlace_Progressive);
         // HEVC: Main profile. H.264: High profile, level picked from resolution and
         // frame rate (PickH264Level).
         if (isHevc)
@@ -340,7 +340,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         MediaFoundationInterop.MFCreateMediaType(out var inType);
         inType.SetGUID(MediaFoundationGuids.MF_MT_MAJOR_TYPE, MediaFoundationGuids.MFMediaType_Video);
         inType.SetGUID(MediaFoundationGuids.MF_MT_SUBTYPE, MFVideoFormat_NV12);
-        inType.SetUINT32(MediaFoundationGuids.MF_MT_INTERLACE_MODE, (uint)MfInterlaceMode.MFVideoInterlace_Progressive);
+        inType.SetUINT32(MediaFoundationGuids.MF_MT_INTERLACE_MODE, MediaFoundationInterop.MFVideoInterlace_Progressive);
         MediaFoundationInterop.SetFrameSize(inType, _outputWidth, _outputHeight);
         MediaFoundationInterop.SetFrameRate(inType, _fps, 1);
         MediaFoundationInterop.SetPixelAspectRatio(inType, 1, 1);

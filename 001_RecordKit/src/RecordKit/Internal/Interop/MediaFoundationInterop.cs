@@ -7,6 +7,8 @@ namespace RecordKit.Internal.Interop;
 /// </summary>
 internal static class MediaFoundationInterop
 {
+    public const int S_OK = 0;
+
     public const uint MF_VERSION = (2 << 16) | 0x0070;
 
     public const uint MFSTARTUP_FULL = 0;
@@ -21,6 +23,8 @@ internal static class MediaFoundationInterop
     public const uint MFT_ENUM_FLAG_ASYNCMFT = 0x00000002;
     public const uint MFT_ENUM_FLAG_HARDWARE = 0x00000004;
     public const uint MFT_ENUM_FLAG_SORTANDFILTER = 0x00000040;
+
+    public const uint MFT_MESSAGE_SET_D3D_MANAGER = 0x2;
 
     public const ushort VT_UI4 = 19;
 
