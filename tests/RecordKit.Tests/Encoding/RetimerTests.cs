@@ -4,7 +4,7 @@ namespace RecordKit.Tests.Encoding;
 
 public class RetimerTests
 {
-    private static TimeSpan S(double seconds) => TimeSpan.FromSeconds(seconds);
+    private static TimeSpan S(double seconds) => TimeSpan.FromMilliseconds(Math.Round(seconds * 1000));
 
     [Fact]
     public void TimelineBoundedRetimerStartsAtZeroDropsThePauseAndReleasesEveryFrame()
@@ -31,7 +31,7 @@ public class RetimerTests
             for (double t = from; t < until - 1e-9; t += 0.1)
             {
                 created++;
-                var frame = new VideoFrame { FrameData = new byte[4], FrameDataLength = 4, SystemRelativeTime = S(Math.Round(t, 2)) };
+                var frame = new VideoFrame { FrameData = new byte[4], FrameDataLength = 4, SystemRelativeTime = S(t) };
                 retimer.Append(new RefCounted<VideoFrame>(frame, () => freed++), frame.SystemRelativeTime);
             }
         }
@@ -47,18 +47,17 @@ public class RetimerTests
         Frames(4.05, 4.3);
         retimer.Finish();
 
-        Assert.Equal((TimelineItemPosition.First, TimeSpan.Zero), (emitted[0].Position, emitted[0].Time));
-        var resumed = Assert.Single(emitted, e => e.Position == TimelineItemPosition.FirstAfterDiscontinuation);
-        Assert.Equal(S(1.0), resumed.Time);
-        Assert.Equal(S(2.0), emitted[^1].Time);
-        Assert.All(emitted.Zip(emitted.Skip(1)), pair => Assert.True(pair.First.Time < pair.Second.Time));
-
-        // Frames shown at their own time lose the start offset, and after the pause the paused second too.
-        var own = emitted.Where(e => e.Position == TimelineItemPosition.Subsequent && e.Source.Ticks % S(0.1).Ticks != 0).ToList();
-        Assert.Equal(9 + 9, own.Count(e => e.Source - e.Time == S(1.0) || e.Source - e.Time == S(2.0)));
-        Assert.All(own.Where(e => e.Source < S(2.0)), e => Assert.Equal(S(1.0), e.Source - e.Time));
-        Assert.All(own.Where(e => e.Source > S(3.0)), e => Assert.Equal(S(2.0), e.Source - e.Time));
-        Assert.DoesNotContain(emitted, e => e.Source > S(2.0) && e.Source < S(2.9));
+        // Times run from zero (the latest frame at the start shows at 0), and the paused second is cut out:
+        // the frame current at the resume shows at 1.0, later frames 2.0 s before their capture time, and
+        // the last frame is held until the stop.
+        var expected = new List<(TimelineItemPosition, TimeSpan, TimeSpan)> { (TimelineItemPosition.First, S(0.95), S(0)) };
+        for (int i = 0; i < 10; i++)
+            expected.Add((TimelineItemPosition.Subsequent, S(1.05 + i / 10.0), S(0.05 + i / 10.0)));
+        expected.Add((TimelineItemPosition.FirstAfterDiscontinuation, S(2.95), S(1.0)));
+        for (int i = 0; i < 10; i++)
+            expected.Add((TimelineItemPosition.Subsequent, S(3.05 + i / 10.0), S(1.05 + i / 10.0)));
+        expected.Add((TimelineItemPosition.Subsequent, S(3.95), S(2.0)));
+        Assert.Equal(expected, emitted);
 
         Assert.Equal(created, freed);
     }
