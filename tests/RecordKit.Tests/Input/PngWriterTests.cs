@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using System.Text;
 using RecordKit.Internal.Input;
 
 namespace RecordKit.Tests.Input;
@@ -32,7 +31,7 @@ public class PngWriterTests
                 var length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(pos));
                 var typeAndData = png.AsSpan(pos + 4, 4 + length);
                 Assert.Equal(BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(pos + 8 + length)), Crc32(typeAndData));
-                chunks.Add((Encoding.ASCII.GetString(typeAndData[..4]), typeAndData[4..].ToArray()));
+                chunks.Add((System.Text.Encoding.ASCII.GetString(typeAndData[..4]), typeAndData[4..].ToArray()));
                 pos += 12 + length;
             }
 

@@ -98,7 +98,7 @@ public sealed class RecordedMouseEventConverterTests : IDisposable
     private string ReadGzip(string fileName)
     {
         using var gz = new GZipStream(File.OpenRead(Path.Combine(_dir, fileName)), CompressionMode.Decompress);
-        using var reader = new StreamReader(gz, Encoding.UTF8);
+        using var reader = new StreamReader(gz);
         return reader.ReadToEnd();
     }
 }
