@@ -163,7 +163,7 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
                 return;
             }
             var reason = ex is CaptureProcessingException
-                ? RecordingEndReason.CaptureProcessingFailed
+                ? RecordingEndReason.ProcessingFailed
                 : RecordingEndReason.SourceDisconnected;
             _logger.LogWarning(ex, "Window recording ended: {Reason}", reason);
             _videoEncoder?.EndRecording(reason, ex.Message);
@@ -327,7 +327,7 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
 
         // 帧率：显式 TargetFps 优先；否则编码器以 30 初始化
         int encoderFps = TargetFps ?? 30;
-        int bitrate = DirectMftVideoEncoder.PickScreenBitrate(encodeWidth, encodeHeight);
+        uint bitrate = DirectMftVideoEncoder.PickScreenBitrate(encodeWidth, encodeHeight);
 
         _videoEncoder = await VideoEncoderFactory.CreateAsync(
             _loggerFactory, _directMftFragInterceptStream,
@@ -335,7 +335,7 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
             _screenFrameSource.ReturnFrameBuffer,
             _screenFrameSource.D3DDevice,
             VideoEncoder,
-            roleName: "screen");
+            role: "screen");
         _videoEncoder.RecordingFailed += (_, args) => RecordingFailed?.Invoke(this, args);
         _videoEncoder.RecordingEnded += (_, args) => RecordingEnded?.Invoke(this, args);
 
@@ -377,9 +377,9 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
 
         _retimer = new RecordingTimelineBoundedRetimer<RefCounted<VideoFrame>>(
             _timeline, 3,
-            emit: OnRetimerEmit,
-            addRef: h => h.AddRef(),
-            release: h => h.Release());
+            handler: OnRetimerEmit,
+            onItemAddRef: h => h.AddRef(),
+            onItemDiscarded: h => h.Release());
 
         // Frame-repeater: synthesize frames at the output fps even when the source
         // drops below it. Fall back to 30 fps if the rate would divide by zero.
