@@ -113,9 +113,6 @@ internal sealed class ScreenFrameSource : IDisposable
     {
         CreateDevice();
         nint monitor = Win32Interop.GetMonitorFromDisplayId(display.Id.ToMicrosoftUi());
-        if (monitor == 0)
-            throw new InvalidOperationException($"Display {display.Id} has no monitor");
-
         var item = CreateItem(interop =>
         {
             var iid = GraphicsCaptureInterop.IID_IGraphicsCaptureItem;
@@ -166,16 +163,21 @@ internal sealed class ScreenFrameSource : IDisposable
     public void StopCapture()
     {
         if (Interlocked.Exchange(ref _stopped, 1) != 0) return;
+
+        // Taking the lock waits out a frame in flight; later frames see _stopped. The pool is
+        // closed outside the lock so that no FrameArrived waiting on it can block the close.
+        GraphicsCaptureItem? item;
+        Direct3D11CaptureFramePool? pool;
+        GraphicsCaptureSession? session;
         lock (_frameLock)
         {
-            if (_framePool is not null) _framePool.FrameArrived -= OnFrameArrived;
-            if (_item is not null) _item.Closed -= OnItemClosed;
-            _session?.Dispose();
-            _session = null;
-            _framePool?.Dispose();
-            _framePool = null;
-            _item = null;
+            (item, pool, session) = (_item, _framePool, _session);
+            (_item, _framePool, _session) = (null, null, null);
         }
+        if (pool is not null) pool.FrameArrived -= OnFrameArrived;
+        if (item is not null) item.Closed -= OnItemClosed;
+        session?.Dispose();
+        pool?.Dispose();
         _logger.LogInformation("ScreenFrameSource: capture stopped after {Frames} delivered frames",
             Interlocked.Read(ref _framesDelivered));
     }
