@@ -266,8 +266,8 @@ internal sealed class ScreenFrameSource : IDisposable
             adapter.GetDesc(out var desc);
             IsLikelyIntegratedGpu = (ulong)desc.DedicatedVideoMemory <= IntegratedGpuMaxDedicatedMemory;
             _logger.LogInformation(
-                "ScreenFrameSource: D3D11 device feature level 0x{Level:X}, adapter vendor 0x{Vendor:X4} device 0x{Device:X4}, {Memory} MB dedicated, likely integrated={Integrated}",
-                featureLevel, desc.VendorId, desc.DeviceId, (ulong)desc.DedicatedVideoMemory / (1024 * 1024), IsLikelyIntegratedGpu);
+                "ScreenFrameSource: D3D11 device feature level 0x{Level:X} on {Adapter} (vendor 0x{Vendor:X4}), {Memory} MB dedicated, likely integrated={Integrated}",
+                featureLevel, desc.Description, desc.VendorId, (ulong)desc.DedicatedVideoMemory / (1024 * 1024), IsLikelyIntegratedGpu);
         }
         finally
         {
