@@ -9,6 +9,7 @@ public enum AbortReason
     CameraFailed,
     AudioFailed,
     InsufficientDiskSpace,
+    DiskFull,
     ProcessingFailed,
 }
 
