@@ -1,6 +1,7 @@
 // RecordKit's example: records the preferred display, camera (when there is one) and microphone for a few
 // seconds, then prints where the recording went. It records through Windows, so it runs only there.
 using Melrilia.Core.Services;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.UI.Dispatching;
 using RecordKit;
@@ -13,7 +14,7 @@ var outputDirectory = Path.Combine(Path.GetTempPath(), "RecordKitExample", DateT
 
 // RKSources marshals its observable collections onto a dispatcher, as it does on an app's UI thread.
 var dispatcherController = DispatcherQueueController.CreateOnDedicatedThread();
-var loggerFactory = NullLoggerFactory.Instance;
+ILoggerFactory loggerFactory = NullLoggerFactory.Instance;
 using var sources = RKSources.CreateForApp(dispatcherController.DispatcherQueue, loggerFactory, mainWindowHwnd: 0);
 await sources.InitializeAsync();
 
