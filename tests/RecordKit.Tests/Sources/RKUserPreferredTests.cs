@@ -1,25 +1,25 @@
-using System.Diagnostics;
 using Melrilia.Core.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 using RecordKit.Sources;
+using RecordKit.Tests.Cli;
 
 namespace RecordKit.Tests.Sources;
 
 public sealed class RKUserPreferredTests : IDisposable
 {
-    private readonly string _dataHome = Directory.CreateTempSubdirectory("rk-prefs-").FullName;
+    private readonly MelriliaProgram _melrilia = new();
     private readonly SettingsService _store;
     private readonly RKUserPreferred _preferred;
 
     public RKUserPreferredTests()
     {
-        // The file melrilia reads when LocalApplicationData ($XDG_DATA_HOME on Linux) is _dataHome.
-        _store = new SettingsService(Path.Combine(_dataHome, "Melrilia", "settings.json"));
+        // The file the melrilia program reads.
+        _store = new SettingsService(_melrilia.SettingsFile);
         var sources = new RKSources(null!, NullLoggerFactory.Instance, null!, null!, null!, null!, null!, 0);
         _preferred = new RKUserPreferred(_store, sources, NullLogger<RKUserPreferred>.Instance);
     }
 
-    public void Dispose() => Directory.Delete(_dataHome, recursive: true);
+    public void Dispose() => _melrilia.Dispose();
 
     [Fact]
     public void NothingStored_ReadsNull()
@@ -73,7 +73,7 @@ public sealed class RKUserPreferredTests : IDisposable
     [Fact]
     public void StoredLists_ShowInConfigList_AndConfigResetClearsThem()
     {
-        _store.Set("cameraclock", "Auto");
+        _store.Set("cameraclock", "ArrivalTick");
         _preferred.UpdateCamera("c1");
         _preferred.UpdateCamera("c2");
         _preferred.UpdateMicrophone("m1");
@@ -82,46 +82,16 @@ public sealed class RKUserPreferredTests : IDisposable
 
         Assert.Equal(
             """
-            cameraclock=Auto
+            cameraclock=ArrivalTick
             recentcameras=["c2","c1"]
             recentdisplays=[{"id":4,"serialNumber":null},{"id":3,"serialNumber":"S3"}]
             recentmicrophones=["m1"]
             """.ReplaceLineEndings(),
-            RunMelrilia("config", "list"));
+            _melrilia.Run("config", "list").Output);
 
-        RunMelrilia("config", "reset");
+        _melrilia.Run("config", "reset");
 
-        Assert.Equal("", RunMelrilia("config", "list"));
+        Assert.Equal((0, ""), _melrilia.Run("config", "list"));
         Assert.Null(_store.ReadCameraIds());
-    }
-
-    private string RunMelrilia(params string[] args)
-    {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.ArgumentList.Add(FindMelriliaDll());
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["XDG_DATA_HOME"] = _dataHome;
-
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"melrilia {string.Join(' ', args)} exited {process.ExitCode}: {error}");
-        return output.TrimEnd('\r', '\n');
-    }
-
-    private static string FindMelriliaDll()
-    {
-        var beside = Path.Combine(AppContext.BaseDirectory, "melrilia.dll");
-        if (File.Exists(beside)) return beside;
-        // tests/RecordKit.Tests/bin/<Configuration>/<tfm>/ -> the Cli project's bin/<Configuration>/<tfm>/
-        var tfmDir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var repo = tfmDir.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        return Path.Combine(repo, "002_MelriliaCli", "src", "packages", "apps", "windows", "src", "Melrilia.Cli",
-            "bin", tfmDir.Parent.Name, tfmDir.Name, "melrilia.dll");
     }
 }
