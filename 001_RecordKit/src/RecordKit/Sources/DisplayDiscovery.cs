@@ -118,7 +118,7 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                 string? friendlyName = null;
                 bool isBuiltIn = false;
                 string? serial = null;
-                if (displayConfigNames.TryGetValue(id, out var cfg))
+                if (GetGdiDeviceName(id) is { } gdiName && displayConfigNames.TryGetValue(gdiName, out var cfg))
                 {
                     friendlyName = cfg.Name;
                     isBuiltIn = cfg.IsBuiltIn;
@@ -213,14 +213,29 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
         }
     }
 
+    // A DisplayId maps to an HMONITOR, whose GDI device name is the DisplayConfig source's.
+    private static string? GetGdiDeviceName(ulong id)
+    {
+        try
+        {
+            nint hmon = Microsoft.UI.Win32Interop.GetMonitorFromDisplayId(id.ToMicrosoftUi());
+            var info = new MONITORINFOEXW { cbSize = (uint)Marshal.SizeOf<MONITORINFOEXW>() };
+            return hmon != nint.Zero && GetMonitorInfoW(hmon, ref info) ? info.szDevice : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Queries DisplayConfig for each active target. Returns a dictionary keyed
-    /// by target id holding the friendly display name, built-in flag, and
+    /// by the source's GDI device name holding the friendly display name, built-in flag, and
     /// device path when available.
     /// </summary>
-    private Dictionary<ulong, (string? Name, bool IsBuiltIn, string? Path)> QueryDisplayConfigMetadata()
+    private Dictionary<string, (string? Name, bool IsBuiltIn, string? Path)> QueryDisplayConfigMetadata()
     {
-        var result = new Dictionary<ulong, (string?, bool, string?)>();
+        var result = new Dictionary<string, (string?, bool, string?)>();
 
         try
         {
@@ -271,8 +286,19 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                     ? null
                     : targetName.monitorDevicePath;
 
-                ulong key = (ulong)path.targetInfo.id;
-                result[key] = (friendly, isBuiltIn, path2);
+                var sourceName = new DISPLAYCONFIG_SOURCE_DEVICE_NAME
+                {
+                    header = new DISPLAYCONFIG_DEVICE_INFO_HEADER
+                    {
+                        type = DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME,
+                        size = (uint)Marshal.SizeOf<DISPLAYCONFIG_SOURCE_DEVICE_NAME>(),
+                        adapterId = path.sourceInfo.adapterId,
+                        id = path.sourceInfo.id,
+                    },
+                };
+                if (DisplayConfigGetDeviceInfo(ref sourceName) != 0) continue;
+
+                result[sourceName.viewGdiDeviceName] = (friendly, isBuiltIn, path2);
             }
         }
         catch (Exception ex)
