@@ -30,6 +30,14 @@ public class ConfigCommandTests
         Assert.Equal((0, ""), melrilia.Run("config", "list"));
     }
 
+    [Fact]
+    public void ResetBeforeAnySettingPrintsThePath()
+    {
+        using var melrilia = new MelriliaProgram();
+
+        Assert.Equal((0, melrilia.SettingsFile), melrilia.Run("config", "reset"));
+    }
+
     [Theory]
     [InlineData]
     [InlineData("config")]

@@ -47,7 +47,11 @@ public sealed class SettingsService : IPreferenceStore
             Save(settings);
     }
 
-    public void Reset() => File.Delete(FilePath);
+    public void Reset()
+    {
+        // File.Delete throws when the folder itself is missing.
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+    }
 
     public IReadOnlyList<string>? ReadCameraIds() => ReadPreference<List<string>>(RecentCamerasKey);
 
