@@ -41,7 +41,8 @@ await using var recorder = new RKBasicRecorder(loggerFactory, sources, new RKBas
     Microphone = microphone is null ? null : new RKBasicRecorder.MicrophoneConfig
     {
         MicrophoneId = microphone.Id,
-        OutputDirectory = Path.Combine(outputDirectory, "microphone"),
+        // The camera's output.m3u8 names the microphone's audio.m3u8 beside it.
+        OutputDirectory = Path.Combine(outputDirectory, camera is null ? "microphone" : "camera"),
     },
 });
 recorder.Aborted += (_, e) => Console.WriteLine($"Recording aborted: {e.Reason}");
