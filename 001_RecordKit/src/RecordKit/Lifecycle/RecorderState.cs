@@ -9,8 +9,8 @@ public enum AbortReason
     CameraFailed,
     AudioFailed,
     InsufficientDiskSpace,
-    DiskFull,
     ProcessingFailed,
+    DiskFull,
 }
 
 public enum RecorderState
