@@ -18,7 +18,7 @@ public static class QualityLevelExtensions
     /// <summary>Width × height is the largest screen encode area.</summary>
     public static (int Width, int Height) GetScreenResolution(this QualityLevel quality) => quality switch
     {
-        QualityLevel.Medium => (1920, 1080),
+        QualityLevel.Medium => (3840, 2160),
         _ => throw new ArgumentOutOfRangeException(nameof(quality), quality, null),
     };
 

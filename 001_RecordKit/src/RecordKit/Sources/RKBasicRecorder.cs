@@ -404,6 +404,7 @@ public sealed class RKBasicRecorder : IAsyncDisposable
                 {
                     OutputDirectory = _config.Input.OutputDirectory,
                     Display = src is CaptureDisplay cd ? ResolveDisplay(cd.DisplayId) : null,
+                    Crop = _config.Screen.Crop,
                     WindowHandle = src is Window w ? w.Info.Handle : null,
                     ScreenSession = ScreenSession,
                     RecordMouse = _config.Screen!.MouseEvents,

@@ -18,6 +18,7 @@ internal sealed class InputCaptureSession : IDisposable
     {
         public required string OutputDirectory { get; init; }
         public RKDisplay? Display { get; init; }
+        public CaptureRegion? Crop { get; init; }
         public nint? WindowHandle { get; init; }
         public required ScreenRecordingSession ScreenSession { get; init; }
         public bool RecordMouse { get; init; }
@@ -63,7 +64,9 @@ internal sealed class InputCaptureSession : IDisposable
         else
         {
             var bounds = config.Display!.Bounds;
-            _mapper = new DisplayCoordinateMapper(bounds.X, bounds.Y, bounds.Width, bounds.Height);
+            _mapper = config.Crop is { } crop
+                ? new DisplayCoordinateMapper(bounds.X + crop.X, bounds.Y + crop.Y, crop.Width, crop.Height)
+                : new DisplayCoordinateMapper(bounds.X, bounds.Y, bounds.Width, bounds.Height);
         }
 
         _retimer = new RecordingTimelineBoundedEventRetimer<RKInputEvent>(new StableRecordingTimeline(config.RecordingTimeline), _logger);

@@ -29,9 +29,6 @@ internal sealed class MMNotificationClientHost : IMMNotificationClientHost
 
     private readonly IMMDeviceEnumerator _enumerator = (IMMDeviceEnumerator)new MMDeviceEnumeratorComObject();
 
-    // The registered client pointers (each holds a reference on its client).
-    private readonly List<nint> _registered = [];
-
     public void Subscribe(IMMNotificationClientObserver observer)
     {
         var clientUnk = Marshal.GetComInterfaceForObject(new NotificationClient(observer), typeof(IMMNotificationClient)); // AddRef
@@ -44,7 +41,6 @@ internal sealed class MMNotificationClientHost : IMMNotificationClientHost
             Marshal.Release(clientUnk);
             throw;
         }
-        lock (_registered) _registered.Add(clientUnk);
     }
 
     internal static string ToDeviceInformationId(string endpointId) =>

@@ -387,7 +387,7 @@ namespace RecordKit.Recorders.Camera
                     _ => handle.Release());
             } else {
                 enc.WriteFrame(videoFrame.FrameData!, videoFrame.FrameDataLength, frameTicks,
-                    returnAfterUse: true,
+                    returnAfterUse: false,
                     onConsumed: null);
                 handle.Release();
             }
