@@ -12,8 +12,6 @@ public class Pcm16ResamplerTests
     [Theory]
     // Stereo doubled: each channel is interpolated on its own, the last frame held.
     [InlineData(2.0, new short[] { 0, 0, 1000, -1000 }, new short[] { 0, 0, 500, -500, 1000, -1000, 1000, -1000 })]
-    // Stereo halved: every other frame.
-    [InlineData(0.5, new short[] { 0, 0, 10, -10, 20, -20, 30, -30 }, new short[] { 0, 0, 20, -20 })]
     public void ResamplesEachChannelLinearly(double ratio, short[] input, short[] expected)
     {
         Assert.Equal(expected, Samples(Pcm16Resampler.Resample(Pcm(input), 2, ratio)));

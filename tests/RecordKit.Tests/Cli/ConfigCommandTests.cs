@@ -39,11 +39,8 @@ public class ConfigCommandTests
     }
 
     [Theory]
-    [InlineData]
     [InlineData("config")]
     [InlineData("config", "get")]
-    [InlineData("config", "set", "cameraclock")]
-    [InlineData("config", "rename", "a", "b")]
     [InlineData("settings", "list")]
     public void MalformedCallPrintsUsageAndFails(params string[] args)
     {

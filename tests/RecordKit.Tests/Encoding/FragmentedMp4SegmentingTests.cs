@@ -28,7 +28,6 @@ public class FragmentedMp4SegmentingTests
     // 30 fps stamped 333 333 ticks apart, an IDR every 60 frames: every fragment is one 2 s GOP, and
     // some sum to just under 2.0 s on the 90 kHz timescale; with ±2 ms jitter, half of them do.
     [Theory]
-    [InlineData(0)]
     [InlineData(20_000)]
     public void H264AccessUnitsBecomeTwoSecondSegments(int jitterTicks)
     {

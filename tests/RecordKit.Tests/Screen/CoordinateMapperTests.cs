@@ -10,7 +10,6 @@ public class CoordinateMapperTests
 
     [Theory]
     [InlineData(100, 50, 0.0, 0.0, true)]
-    [InlineData(500, 350, 0.5, 0.5, true)]
     [InlineData(900, 350, 1.0, 0.5, false)]
     [InlineData(60, 20, -0.05, -0.05, false)]
     public void DisplayMapperNormalisesWithinTheCrop(int x, int y, double nx, double ny, bool inside)

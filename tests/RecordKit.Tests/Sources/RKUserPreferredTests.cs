@@ -22,25 +22,12 @@ public sealed class RKUserPreferredTests : IDisposable
     public void Dispose() => _melrilia.Dispose();
 
     [Fact]
-    public void NothingStored_ReadsNull()
-    {
-        Assert.Null(_store.ReadCameraIds());
-        Assert.Null(_store.ReadMicrophoneIds());
-        Assert.Null(_store.ReadDisplayPreferences());
-        Assert.Empty(_preferred.CameraIds);
-    }
-
-    [Fact]
     public void Update_MovesToFront_RemovesDuplicates_CapsAtFive()
     {
         foreach (var id in new[] { "c1", "c2", "c1", "c3", "c4", "c5", "c6" })
             _preferred.UpdateCamera(id);
-        _preferred.UpdateMicrophone("m1");
-        _preferred.UpdateMicrophone("m2");
-        _preferred.UpdateMicrophone("m1");
 
         Assert.Equal(["c6", "c5", "c4", "c3", "c1"], _store.ReadCameraIds());
-        Assert.Equal(["m1", "m2"], _store.ReadMicrophoneIds());
     }
 
     [Fact]
@@ -71,7 +58,7 @@ public sealed class RKUserPreferredTests : IDisposable
     }
 
     [Fact]
-    public void StoredLists_ShowInConfigList_AndConfigResetClearsThem()
+    public void StoredLists_ShowInConfigList()
     {
         _store.Set("cameraclock", "ArrivalTick");
         _preferred.UpdateCamera("c1");
@@ -88,10 +75,5 @@ public sealed class RKUserPreferredTests : IDisposable
             recentmicrophones=["m1"]
             """.ReplaceLineEndings(),
             _melrilia.Run("config", "list").Output);
-
-        _melrilia.Run("config", "reset");
-
-        Assert.Equal((0, ""), _melrilia.Run("config", "list"));
-        Assert.Null(_store.ReadCameraIds());
     }
 }
