@@ -58,7 +58,16 @@ public static class VideoEncoderFactory
             inputWidth, inputHeight,
             outputWidth, outputHeight,
             fps, returnBuffer, d3dDevice);
-        await sw.InitializeAsync(bitrate);
+        try
+        {
+            await sw.InitializeAsync(bitrate);
+        }
+        catch
+        {
+            try { sw.Dispose(); }
+            catch (Exception dex) { log.LogDebug(dex, "Disposing failed SW encoder threw"); }
+            throw;
+        }
         return sw;
     }
 }

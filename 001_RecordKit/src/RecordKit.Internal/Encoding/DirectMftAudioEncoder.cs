@@ -198,6 +198,8 @@ public sealed class DirectMftAudioEncoder : IDisposable
         }
         finally
         {
+            // Disposed without FinalizeAsync: release the encoder before MFShutdown.
+            if (_encoder != null) { try { Marshal.ReleaseComObject(_encoder); } catch { } _encoder = null; }
             try { MFShutdown(); } catch { }
         }
     }
@@ -270,6 +272,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
         outputType.SetUINT32(MediaFoundationGuids.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, bitrate / 8);
 
         int hrOut = _encoder.SetOutputType(_outputStreamId, outputType, 0);
+        Marshal.ReleaseComObject(outputType);
         if (hrOut != 0)
             throw new InvalidOperationException($"AAC SetOutputType failed: 0x{(uint)hrOut:X8}");
 
@@ -284,11 +287,9 @@ public sealed class DirectMftAudioEncoder : IDisposable
         inputMediaType.SetUINT32(MediaFoundationGuids.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, _sampleRate * _blockAlign);
 
         int hrIn = _encoder.SetInputType(_inputStreamId, inputMediaType, 0);
+        Marshal.ReleaseComObject(inputMediaType);
         if (hrIn != 0)
             throw new InvalidOperationException($"AAC SetInputType failed: 0x{(uint)hrIn:X8}");
-
-        Marshal.ReleaseComObject(outputType);
-        Marshal.ReleaseComObject(inputMediaType);
 
         // Extract AudioSpecificConfig from the actual output type (must happen
         // after SetInputType/SetOutputType so MF populates MF_MT_USER_DATA).
@@ -555,6 +556,10 @@ public sealed class DirectMftAudioEncoder : IDisposable
             _sampleQueue.CompleteAdding();
         }
         catch { /* Already completed */ }
+
+        // PCM still queued is the stream's tail: encode it before the drain.
+        while (_sampleQueue.TryTake(out var pending))
+            WriteAudioDataInternal(pending);
 
         if (_encoder != null)
         {

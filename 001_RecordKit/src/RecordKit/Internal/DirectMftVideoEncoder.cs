@@ -45,7 +45,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
         public int Invoke(nint pAsyncResult)
         {
-            try { _owner.OnAsyncEvent(pAsyncResult); }
+            try { lock (_owner._processLock) _owner.OnAsyncEvent(pAsyncResult); }
             catch { /* never throw into MF runtime */ }
             return MediaFoundationInterop.S_OK;
         }
@@ -367,12 +367,12 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                         catch (IOException ioEx)
                         {
                             FailRecording(ioEx, "Muxer write failed (async)");
-                            break;
+                            continue;
                         }
                         catch (COMException comEx) when (IsFatalEncoderHResult(comEx.HResult))
                         {
                             FailRecording(comEx, $"Async encoder MFT lost device (HRESULT 0x{comEx.HResult:X8})");
-                            break;
+                            continue;
                         }
                         catch (Exception ex)
                         {
@@ -385,12 +385,12 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                         catch (IOException ioEx)
                         {
                             FailRecording(ioEx, "Muxer write failed");
-                            break;
+                            continue;
                         }
                         catch (COMException comEx) when (IsFatalEncoderHResult(comEx.HResult))
                         {
                             FailRecording(comEx, $"Encoder MFT lost device (HRESULT 0x{comEx.HResult:X8})");
-                            break;
+                            continue;
                         }
                         catch (Exception ex)
                         {
@@ -407,6 +407,17 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         catch (ObjectDisposedException) { /* Normal during disposal when BlockingCollection is disposed while worker thread exits */ }
         finally
         {
+            // An encoder still held here (disposed without FinalizeAsync) is released before MFShutdown.
+            lock (_processLock)
+            {
+                if (_eventGenerator != nint.Zero)
+                {
+                    Marshal.Release(_eventGenerator);
+                    _eventGenerator = nint.Zero;
+                }
+                try { if (_encoder != null) Marshal.ReleaseComObject(_encoder); } catch { }
+                _encoder = null;
+            }
             // Release device manager on the worker thread
             if (_deviceManager != null)
             {
@@ -508,15 +519,19 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
     private void FailRecording(Exception ex, string message)
     {
         _logger.LogError(ex, "DirectMftVideoEncoder: {Message}", message);
-        try { _muxer?.Stop(); } catch { }
-        _muxer = null;
-        if (_eventGenerator != nint.Zero)
+        lock (_processLock)
         {
-            Marshal.Release(_eventGenerator);
-            _eventGenerator = nint.Zero;
+            try { _muxer?.Stop(); } catch { }
+            _muxer = null;
+            if (_eventGenerator != nint.Zero)
+            {
+                Marshal.Release(_eventGenerator);
+                _eventGenerator = nint.Zero;
+            }
+            try { if (_encoder != null) Marshal.ReleaseComObject(_encoder); } catch { }
+            _encoder = null;
+            _isAsync = false; // no more NeedInput events: the worker now releases queued frames directly
         }
-        try { if (_encoder != null) Marshal.ReleaseComObject(_encoder); } catch { }
-        _encoder = null;
         RecordingFailed?.Invoke(this, new RecordingFailedEventArgs(ex, message));
     }
 
@@ -668,6 +683,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         outputType.SetUINT32(in MediaFoundationGuids.MF_MT_VIDEO_NOMINAL_RANGE, 2); // limited (16-235)
 
         int hr = encoder.SetOutputType(0, outputType, 0);
+        Marshal.ReleaseComObject(outputType);
         if (hr != 0) { failedStage = "SetOutputType"; return hr; }
 
         // Input type (NV12 - we only produce NV12 into the encoder today)
@@ -684,6 +700,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         inputType.SetUINT32(in MediaFoundationGuids.MF_MT_VIDEO_NOMINAL_RANGE, 2);
 
         hr = encoder.SetInputType(0, inputType, 0);
+        Marshal.ReleaseComObject(inputType);
         if (hr != 0) { failedStage = "SetInputType"; return hr; }
 
         return MediaFoundationInterop.S_OK;
@@ -1441,13 +1458,13 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             getType(evPtr, out uint meType);
             switch (meType)
             {
-                case 707: // encoder wants input
+                case 601: // METransformNeedInput: encoder wants input
                     Interlocked.Increment(ref _pendingNeedInput);
                     break;
-                case 706: // encoder has output
+                case 602: // METransformHaveOutput: encoder has output
                     DrainOneAsyncOutput();
                     break;
-                case 708: // drain complete
+                case 603: // METransformDrainComplete: drain complete
                     _drainComplete.Set();
                     break;
             }
@@ -1637,7 +1654,6 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                 if (lockHr != MediaFoundationInterop.S_OK || dxgiPtr == nint.Zero)
                 {
                     _logger.LogInformation("MFTEnum2: LockDevice failed: 0x{HR:X8}", (uint)lockHr);
-                    _deviceManager.CloseDeviceHandle(handle);
                     return null;
                 }
                 try
@@ -1833,6 +1849,8 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
     private void FinalizeInternal()
     {
         try { _frameQueue.CompleteAdding(); } catch { }
+        // Frames still queued belong to the recording: encode them before the drain (sync MFTs).
+        if (!_isAsync) while (_frameQueue.TryTake(out var pending)) WriteFrameInternal(pending);
 
         if (_encoder is not null)
         {
@@ -1856,13 +1874,16 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL, UIntPtr.Zero); } catch { }
             try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL, UIntPtr.Zero); } catch { }
 
-            if (_eventGenerator != nint.Zero)
+            lock (_processLock)
             {
-                Marshal.Release(_eventGenerator);
-                _eventGenerator = nint.Zero;
+                if (_eventGenerator != nint.Zero)
+                {
+                    Marshal.Release(_eventGenerator);
+                    _eventGenerator = nint.Zero;
+                }
+                Marshal.ReleaseComObject(_encoder);
+                _encoder = null;
             }
-            Marshal.ReleaseComObject(_encoder);
-            _encoder = null;
         }
 
         int mp4SampleCount = _muxer?.SampleCount ?? 0;

@@ -803,6 +803,9 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
 
     private void FinalizeInternal()
     {
+        // Frames still queued belong to the recording: write them before the writer finalizes.
+        while (_frameQueue.TryTake(out var pending)) WriteFrameInternal(pending);
+
         try { _writer?.Finalize(); }
         catch (Exception ex) { _logger.LogWarning(ex, "SinkWriter Finalize threw"); }
 
@@ -892,7 +895,8 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         if (_disposed) return;
         _disposed = true;
 
-        try { _workerThread.Join(2000); } catch { }
+        // Wait for the worker to leave any sink writer call before its objects are released.
+        try { _workerThread.Join(); } catch { }
 
         while (_frameQueue.TryTake(out var f)) ReleaseFrameWorkItem(f);
 

@@ -12,9 +12,9 @@ internal static class MediaFoundationInterop
     public const uint MF_VERSION = (2 << 16) | 0x0070;
 
     public const uint MFSTARTUP_FULL = 0;
-    public const uint MF_ACCESSMODE_WRITE = 0x00000001;
+    public const uint MF_ACCESSMODE_WRITE = 0x00000002;
     public const uint MF_ACCESSMODE_READWRITE = 0x00000003;
-    public const uint MF_OPENMODE_DELETE_IF_EXIST = 0x00000003;
+    public const uint MF_OPENMODE_DELETE_IF_EXIST = 0x00000004;
     public const uint MF_FILEFLAGS_NONE = 0x00000000;
 
     public const uint MFVideoInterlace_Progressive = 2;
