@@ -31,7 +31,7 @@ public sealed class StreamSegmenter : IDisposable
     private readonly Stopwatch? _wallClock;
     private long _wallClockFirstFragmentTick = -1;
     private long _wallClockCurrentTick;
-    private ulong _cumulativeOriginalTrunTicks;
+    private readonly Dictionary<uint, ulong> _cumulativeOriginalTrunTicks = new();
     private ulong _cumulativeCorrectedTrunTicks;
     private long _durationRoundingRemainder;
     private uint _timescale = 10_000;
@@ -445,7 +445,7 @@ public sealed class StreamSegmenter : IDisposable
                             if (_wallClock is not null && (trunFlags & 0x100) != 0 && sampleDurSum > 0)
                             {
                                 uint trackTs = _trackTimescale.TryGetValue(currentTrackId, out var t) ? t : _timescale;
-                                ulong corrected = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)ib, trunFlags, sampleDurSum, trackTs);
+                                ulong corrected = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)ib, trunFlags, sampleDurSum, trackTs, currentTrackId);
                                 sampleDurSum = corrected;
                             }
 
@@ -596,18 +596,18 @@ public sealed class StreamSegmenter : IDisposable
     }
 
     /// <summary>
-    /// Correct trun sample durations so cumulative duration matches wall-clock elapsed time.
+    /// Correct trun sample durations so each track's cumulative duration matches wall-clock elapsed time.
     /// The correction ratio is capped at ±5%.
     /// </summary>
     private ulong CorrectTrunDurations(byte[] buf, int trunStart, int trunSize,
-        int flags, ulong originalTrunTicks, uint timescale)
+        int flags, ulong originalTrunTicks, uint timescale, uint trackId)
     {
         double elapsedSec = (_wallClockCurrentTick - _wallClockFirstFragmentTick)
             / (double)Stopwatch.Frequency;
         ulong wallClockTicks = (ulong)(elapsedSec * timescale);
 
-        ulong previousOriginalTotal = _cumulativeOriginalTrunTicks;
-        _cumulativeOriginalTrunTicks += originalTrunTicks;
+        ulong previousOriginalTotal = _cumulativeOriginalTrunTicks.GetValueOrDefault(trackId);
+        _cumulativeOriginalTrunTicks[trackId] = previousOriginalTotal + originalTrunTicks;
 
         if (previousOriginalTotal == 0)
         {
@@ -615,7 +615,7 @@ public sealed class StreamSegmenter : IDisposable
             return originalTrunTicks;
         }
 
-        double ratio = (double)wallClockTicks / _cumulativeOriginalTrunTicks;
+        double ratio = (double)wallClockTicks / _cumulativeOriginalTrunTicks[trackId];
 
         const double MinRatio = 0.95, MaxRatio = 1.05;
         if (ratio < MinRatio) ratio = MinRatio;

@@ -130,6 +130,38 @@ public class FragmentedMp4SegmentingTests
         Assert.Equal(Frames, frame);
     }
 
+    // A fragment carrying a 90 kHz video track and a 48 kHz audio track, timed against a wall clock:
+    // the first run of each track is its own baseline, so neither is rescaled.
+    [Fact]
+    public void WallClockKeepsTheFirstRunOfEachTrackInItsOwnTimescale()
+    {
+        var segmenter = new StreamSegmenter(NullLogger.Instance, 2, false, System.Diagnostics.Stopwatch.StartNew());
+        var capture = new Capture(segmenter);
+        var stream = segmenter.CreateInterceptStream();
+
+        byte[] Trak(uint id, uint timescale, string handler) => Box("trak", [.. Box("tkhd", Be(0, 0, 0, id, 0)),
+            .. Box("mdia", [.. Box("mdhd", Be(0, 0, 0, timescale, 0)), .. Box("hdlr", [.. Be(0, 0), .. Ascii(handler), .. Be(0, 0, 0)])])]);
+        byte[] Traf(uint id, uint count, uint duration) => Box("traf", [.. Box("tfhd", Be(0x020000, id)),
+            .. Box("trun", [.. Be(0x701, count, 0), .. Enumerable.Range(0, (int)count).SelectMany(_ => Be(duration, 1, SyncFlags))])]);
+        byte[] init = [.. Box("ftyp", [.. Ascii("isom"), .. Be(0)]), .. Box("moov", [.. Trak(1, 90000, "vide"), .. Trak(2, 48000, "soun")])];
+        byte[] fragment = [.. Box("moof", [.. Box("mfhd", Be(0, 1)), .. Traf(1, 30, 3000), .. Traf(2, 47, 1024)]), .. Box("mdat", new byte[77])];
+        stream.Write(init, 0, init.Length);
+        stream.Write(fragment, 0, fragment.Length);
+        segmenter.Flush();
+
+        byte[] data = Assert.Single(capture.Segments).Data;
+        var moof = Children(data).Single(b => b.Type == "moof");
+        var trafs = Children(data, moof.Start + 8, moof.Start + moof.Size).Where(b => b.Type == "traf").ToList();
+        Assert.All(TrunSamples(data, FindIn(data, trafs[0].Start + 8, trafs[0].Start + trafs[0].Size, "trun")), s => Assert.Equal(3000u, s.Duration));
+        Assert.All(TrunSamples(data, FindIn(data, trafs[1].Start + 8, trafs[1].Start + trafs[1].Size, "trun")), s => Assert.Equal(1024u, s.Duration));
+    }
+
+    private static byte[] Box(string type, byte[] body) => [.. Be((uint)(8 + body.Length)), .. Ascii(type), .. body];
+
+    private static byte[] Be(params uint[] values) => values.SelectMany(v => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }).ToArray();
+
+    private static byte[] Ascii(string s) => System.Text.Encoding.ASCII.GetBytes(s);
+
     /// <summary>The DecoderSpecificInfo payload inside an esds box (descriptor sizes in the expandable form).</summary>
     private static byte[] DecoderSpecificInfo(byte[] d, int esds)
     {

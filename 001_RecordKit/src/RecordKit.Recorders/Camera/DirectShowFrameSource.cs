@@ -114,7 +114,7 @@ internal sealed class DirectShowFrameSource : IVideoFrameSource, IAsyncDisposabl
                 _height = graph.Height;
                 _pixel = graph.Pixel;
                 _scale = _maxPreviewHeight > 0 && _height > _maxPreviewHeight
-                    ? Math.Max(1, (int)Math.Round(_height / (double)_maxPreviewHeight))
+                    ? Math.Max(1, (int)Math.Ceiling(_height / (double)_maxPreviewHeight))
                     : 1;
                 outW = _outW = _width / _scale;
                 outH = _outH = _height / _scale;

@@ -17,6 +17,7 @@ internal sealed class BackgroundFileWriter : IDisposable
     private readonly Action<WriteFailure>? _onWriteFailed;
     private readonly Action<string, byte[]> _writeFile;
     private bool _faulted;
+    private volatile bool _disposing;
 
     public BackgroundFileWriter(
         ILogger logger,
@@ -54,10 +55,10 @@ internal sealed class BackgroundFileWriter : IDisposable
 
     public void Dispose()
     {
+        _disposing = true;
         CompleteAdding();
         // A write still in progress must not race the disposal of the queue.
-        _thread.Join(TimeSpan.FromSeconds(10));
-        _queue.Dispose();
+        if (_thread.Join(TimeSpan.FromSeconds(10))) _queue.Dispose();
     }
 
     private void FlushLoop()
@@ -78,9 +79,9 @@ internal sealed class BackgroundFileWriter : IDisposable
             catch (Exception e) when (e is DirectoryNotFoundException or IOException or UnauthorizedAccessException)
             {
                 var diskFull = DiskSpace.IsDiskFull(e);
-                if (_queue.IsAddingCompleted && !diskFull)
+                if (_disposing && !diskFull)
                 {
-                    // The session is tearing down, so there is no one left to be told.
+                    // The writer is being disposed, so there is no one left to be told.
                     _logger.LogDebug(e, "Dropping orphaned segment write to {Path} during teardown.", path);
                     continue;
                 }

@@ -80,6 +80,7 @@ internal sealed class RecordingIntervalBoundedRetimer<TItem>
     {
         lock (_lock)
         {
+            if (_didEmitLast && _lastAppended is null) return; // finished already
             (TItem item, TimeSpan time) last = _lastAppended ?? throw new FinishedWithoutFramesException();
 
             // Flush once more without a new item.

@@ -31,7 +31,10 @@ internal sealed class RefCounted<T> : System.IDisposable where T : class
     {
         int after = System.Threading.Interlocked.Increment(ref _refCount);
         if (after <= 1)
+        {
+            System.Threading.Interlocked.Decrement(ref _refCount);
             throw new System.InvalidOperationException($"AddRef called on a released handle (refcount transition {after - 1}→{after}).");
+        }
         return this;
     }
 

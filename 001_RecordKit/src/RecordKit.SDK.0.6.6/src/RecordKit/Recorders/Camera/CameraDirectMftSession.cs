@@ -161,6 +161,13 @@ namespace RecordKit.Recorders.Camera
             // Reset the rate gate before the first frame can arrive so it stays
             // honest across session reuse (same as _firstFrameTcs above).
             _rateGate.Reset();
+            // Likewise the first-frame wallclock and the stall watchdog's counters.
+            PreWarmFirstFrameWallclock = null;
+            _stallFrameCount = 0;
+            _stallFired = 0;
+            _degraded = 0;
+            _outStallSinceMs = 0;
+            _outStallLastSamplesOut = 0;
 
             _frameSource = camera.Backend == CameraBackend.DirectShow
                 ? new DirectShowFrameSource(_loggerFactory.CreateLogger<DirectShowFrameSource>().WithRole("camera")) { ClockOverride = ClockOverride }
@@ -674,6 +681,8 @@ namespace RecordKit.Recorders.Camera
 
             _videoSegmenter?.Flush();
             _videoSegmentWriter?.DrainAndStop();
+            _videoSegmentWriter?.Dispose();
+            _videoSegmentWriter = null;
 
             WriteVideoPlaylist();
 
