@@ -63,6 +63,30 @@ public class PngWriterTests
         }
     }
 
+    [Fact]
+    public void MonochromeCursorTakesBlackWhiteAndTransparentFromItsMasks()
+    {
+        // One row of three pixels, AND band then XOR band (4-byte stride):
+        // AND=0 XOR=0 is black, AND=0 XOR=1 white, AND=1 XOR=0 transparent.
+        byte[] maskBits = [0x20, 0, 0, 0, 0x40, 0, 0, 0];
+
+        Assert.Equal(
+            new byte[] { 0, 0, 0, 255, 255, 255, 255, 255, 0, 0, 0, 0 },
+            CursorCatalog.CompositeMonochrome(maskBits, 3, 1));
+    }
+
+    [Fact]
+    public void ColorCursorKeepsItsAlphaAndFallsBackToTheMask()
+    {
+        byte[] opaqueMask = [0, 0, 0, 0];
+        byte[] shadowed = [10, 20, 30, 255, 0, 0, 0, 64];   // BGRA, a soft shadow pixel
+        Assert.Equal(new byte[] { 30, 20, 10, 255, 0, 0, 0, 64 }, CursorCatalog.CompositeColor(opaqueMask, shadowed, 2, 1));
+
+        byte[] secondMasked = [0x40, 0, 0, 0];
+        byte[] noAlpha = [10, 20, 30, 0, 0, 0, 0, 0];
+        Assert.Equal(new byte[] { 30, 20, 10, 255, 0, 0, 0, 0 }, CursorCatalog.CompositeColor(secondMasked, noAlpha, 2, 1));
+    }
+
     private static uint Crc32(ReadOnlySpan<byte> data)
     {
         var crc = 0xFFFFFFFFu;

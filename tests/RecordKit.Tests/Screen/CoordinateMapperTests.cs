@@ -65,6 +65,27 @@ public class CoordinateMapperTests
         Assert.Equal(new MappedPoint(0.5, 1045 / 1040.0, false), mapper.Map(960, 1045));   // on the taskbar
     }
 
+    [Fact]
+    public void FirstRefreshAfterMaximisingUsesTheMaximisedInset()
+    {
+        var probe = new FakeProbe
+        {
+            Window = Rect(93, 100, 907, 507),
+            Frame = Rect(100, 100, 900, 500),
+        };
+        var mapper = new WindowCoordinateMapper(Hwnd, 1920, 1040, probe, NullLogger.Instance);
+        Assert.True(mapper.RefreshInsets());
+
+        // Maximised as above: one refresh measures the maximised inset and mapping uses it.
+        probe.Maximized = true;
+        probe.Window = Rect(-8, -8, 1928, 1048);
+        probe.Frame = Rect(0, 0, 1920, 1048);
+        probe.WorkArea = Rect(0, 0, 1920, 1040);
+        Assert.True(mapper.RefreshInsets());
+
+        Assert.Equal(new MappedPoint(0.5, 0.5, true), mapper.Map(960, 520));
+    }
+
     private static RECT Rect(int left, int top, int right, int bottom)
         => new() { Left = left, Top = top, Right = right, Bottom = bottom };
 

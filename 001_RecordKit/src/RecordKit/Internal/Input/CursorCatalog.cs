@@ -166,8 +166,8 @@ internal sealed class CursorCatalog
                 Buffer.BlockCopy(colorBgra, 0, hashInput, maskBits.Length, colorBgra.Length);
             }
 
-            // 4. Hash pre-encode input so byte-identical cursors collapse to one PNG.
-            var sha = ComputeSha1(hashInput);
+            // 4. Hash pre-encode input and hotspot so cursors identical in both collapse to one PNG.
+            var sha = ComputeSha1([.. hashInput, .. BitConverter.GetBytes(iconInfo.xHotspot), .. BitConverter.GetBytes(iconInfo.yHotspot)]);
             _handleToSha[hCursor] = sha;
 
             if (_catalog.ContainsKey(sha))
@@ -255,10 +255,13 @@ internal sealed class CursorCatalog
         return bytes;
     }
 
-    private static byte[] CompositeColor(byte[] maskBits, byte[] colorBgra, int width, int height)
+    internal static byte[] CompositeColor(byte[] maskBits, byte[] colorBgra, int width, int height)
     {
         var stride = ((width + 31) / 32) * 4;
         var output = new byte[width * height * 4];
+        // A color bitmap with any nonzero alpha carries its own alpha; otherwise the mask gives it.
+        var hasAlpha = false;
+        for (var i = 3; i < colorBgra.Length; i += 4) hasAlpha |= colorBgra[i] != 0;
         for (var y = 0; y < height; y++)
         {
             for (var x = 0; x < width; x++)
@@ -269,13 +272,13 @@ internal sealed class CursorCatalog
                 output[pixelOffset + 0] = colorBgra[pixelOffset + 2]; // R
                 output[pixelOffset + 1] = colorBgra[pixelOffset + 1]; // G
                 output[pixelOffset + 2] = colorBgra[pixelOffset + 0]; // B
-                output[pixelOffset + 3] = (byte)(andBit == 0 ? 0xFF : 0x00);
+                output[pixelOffset + 3] = hasAlpha ? colorBgra[pixelOffset + 3] : (byte)(andBit == 0 ? 0xFF : 0x00);
             }
         }
         return output;
     }
 
-    private static byte[] CompositeMonochrome(byte[] maskBits, int width, int height)
+    internal static byte[] CompositeMonochrome(byte[] maskBits, int width, int height)
     {
         var stride = ((width + 31) / 32) * 4;
         var output = new byte[width * height * 4];
@@ -290,8 +293,8 @@ internal sealed class CursorCatalog
                 var pixelOffset = (y * width + x) * 4;
                 if (andBit == 0)
                 {
-                    // Opaque color (black if xorBit==1, white if xorBit==0)
-                    var c = (byte)(xorBit == 1 ? 0x00 : 0xFF);
+                    // Opaque color (white if xorBit==1, black if xorBit==0)
+                    var c = (byte)(xorBit == 1 ? 0xFF : 0x00);
                     output[pixelOffset + 0] = c;
                     output[pixelOffset + 1] = c;
                     output[pixelOffset + 2] = c;

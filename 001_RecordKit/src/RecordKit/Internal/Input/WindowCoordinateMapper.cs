@@ -169,7 +169,7 @@ internal sealed class WindowCoordinateMapper : IInputCoordinateMapper
                 return true;
             }
 
-            if (!noneKnown && !slot.Unverified && (slot.Candidate is not { } c || c != inset))
+            if (slot.Value is not null && !slot.Unverified && (slot.Candidate is not { } c || c != inset))
             {
                 // A verified inset is only replaced by one that repeats: keep
                 // this one as a candidate and keep mapping on the old value.
