@@ -46,10 +46,28 @@ public class SharedCaptureRegistryTests
         var registry = NewRegistry();
         var first = await registry.AcquireAsync("cam", Build);
 
-        var second = await registry.AcquireAsync("cam", Build, isHealthy: _ => false);
+        var acquiring = registry.AcquireAsync("cam", Build, isHealthy: _ => false);
+        await first.ReleaseAsync();
+        var second = await acquiring;
 
         Assert.False(second.Joined);
         Assert.NotSame(first.Capture, second.Capture);
+    }
+
+    [Fact]
+    public async Task Unhealthy_capture_still_held_is_torn_down_before_the_new_build()
+    {
+        var registry = NewRegistry();
+        var first = await registry.AcquireAsync("cam", Build);
+
+        var next = registry.AcquireAsync("cam", Build, isHealthy: _ => false);
+        await Task.Delay(200);
+        Assert.Equal(1, _builds);
+
+        Assert.True(await first.ReleaseAsync());
+        await next;
+        Assert.Equal(1, _stops);
+        Assert.Equal(2, _builds);
     }
 
     [Fact]

@@ -32,7 +32,7 @@ internal sealed class SharedCaptureRegistry<TCapture> where TCapture : class
     /// <summary>
     /// Returns a shared instance built by <paramref name="build"/> on first use and stopped once the last
     /// holder releases it. A completed capture that fails <paramref name="isHealthy"/> is not joined; a new
-    /// one is built instead.
+    /// one is built instead, once the old one's holders have let it go and its teardown has settled.
     /// </summary>
     public async Task<Lease> AcquireAsync(string key, Func<TCapture> build, Func<TCapture, bool>? isHealthy = null)
     {
@@ -58,7 +58,11 @@ internal sealed class SharedCaptureRegistry<TCapture> where TCapture : class
             else
             {
                 entry = new Entry { Key = key, Users = 1 };
-                entry.Build = BuildAfterAsync(_stopped.GetValueOrDefault(key), build);
+                // A capture that failed the health check still holds the device until its holders let it go,
+                // so the new build waits for its teardown too.
+                var closing = live.Where(e => e.Build.IsCompletedSuccessfully).Select(e => e.Closed.Task).ToList();
+                if (_stopped.TryGetValue(key, out var stopped)) closing.Add(stopped);
+                entry.Build = BuildAfterAsync(closing.Count > 0 ? Task.WhenAll(closing) : null, build);
                 live.Add(entry);
 
                 var watched = entry;
@@ -145,6 +149,7 @@ internal sealed class SharedCaptureRegistry<TCapture> where TCapture : class
         // A driver that never returns is bounded rather than waited on forever — the wedged teardown stays
         // on the device, and a new build proceeds alongside it.
         var settled = Task.WhenAny(stopping, Task.Delay(_stopTimeout));
+        _ = settled.ContinueWith(_ => entry.Closed.TrySetResult(), TaskScheduler.Default);
         // A teardown still in flight for this key is kept alongside the new one, so the next build waits for both.
         _stopped[entry.Key] = _stopped.TryGetValue(entry.Key, out var prior) && !prior.IsCompleted
             ? Task.WhenAll(prior, settled)
@@ -160,6 +165,8 @@ internal sealed class SharedCaptureRegistry<TCapture> where TCapture : class
         public bool Retired;
         /// <summary>Faults if the build did; retires itself then too, because the faulting path never will.</summary>
         public Task<TCapture> Build = null!;
+        /// <summary>Completes once this entry is retired and its teardown has settled.</summary>
+        public readonly TaskCompletionSource Closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     /// <summary>

@@ -99,7 +99,8 @@ internal sealed class CameraDiscovery : ISourceDiscovery<string, RKCamera>, Syst
             _accessDenied = false;
         }
 
-        var initial = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture).AsTask(ct);
+        var initial = await DeviceInformation.FindAllAsync(
+            DeviceInformation.GetAqsFilterFromDeviceClass(DeviceClass.VideoCapture), RequestedProperties).AsTask(ct);
         foreach (var info in initial)
         {
             if (!PassesUsabilityFilter(info)) continue;
@@ -285,6 +286,7 @@ internal sealed class CameraDiscovery : ISourceDiscovery<string, RKCamera>, Syst
             existing.Name = info.Name;
             existing.Availability = ComputeAvailability(info);
             if (existing.Availability == RKCameraAvailability.Available) InsertSorted(existing);
+            else RemoveFromCurrent(existing);
             return;
         }
 

@@ -70,7 +70,8 @@ internal sealed class MicrophoneDiscovery
             _accessDenied = false;
         }
 
-        var initial = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture).AsTask(ct);
+        var initial = await DeviceInformation.FindAllAsync(
+            DeviceInformation.GetAqsFilterFromDeviceClass(DeviceClass.AudioCapture), RequestedProperties).AsTask(ct);
 
         string? defaultId = null;
         try { defaultId = MediaDevice.GetDefaultAudioCaptureId(AudioDeviceRole.Default); }
@@ -211,6 +212,18 @@ internal sealed class MicrophoneDiscovery
             existing.Availability = ComputeAvailability(info);
             existing.IsDefault = info.Id == defaultId;
             if (existing.Availability == RKMicrophoneAvailability.Available) InsertSorted(existing);
+            else RemoveFromCurrent(existing);
+            // A removal disposed the mute subscription; a device that comes back needs a new one.
+            if (!_volumeSubscriptions.ContainsKey(info.Id))
+            {
+                try
+                {
+                    _volumeSubscriptions[info.Id] = _volumeHost.Subscribe(info.Id, muted => RecordKit.Sources.Internal.DispatcherExtensions.MarshalAndRun(_dispatcher, _logger,
+                        "MicrophoneDiscovery.MuteChanged",
+                        () => existing.IsMuted = muted));
+                }
+                catch (Exception ex) { _logger.LogWarning(ex, "Mute subscribe failed for {Id}", info.Id); }
+            }
             return;
         }
 

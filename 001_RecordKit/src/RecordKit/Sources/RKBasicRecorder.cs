@@ -226,12 +226,21 @@ public sealed class RKBasicRecorder : IAsyncDisposable
         }
 
         // Ensure output dirs exist before starting.
-        if (_config.Camera != null)
-            Directory.CreateDirectory(_config.Camera.OutputDirectory);
-        if (_config.Screen != null)
-            Directory.CreateDirectory(_config.Screen.OutputDirectory);
-        if (_config.Microphone != null)
-            Directory.CreateDirectory(_config.Microphone.OutputDirectory);
+        try
+        {
+            if (_config.Camera != null)
+                Directory.CreateDirectory(_config.Camera.OutputDirectory);
+            if (_config.Screen != null)
+                Directory.CreateDirectory(_config.Screen.OutputDirectory);
+            if (_config.Microphone != null)
+                Directory.CreateDirectory(_config.Microphone.OutputDirectory);
+        }
+        catch
+        {
+            lock (_stateLock)
+                _state = InternalState.Initial;
+            throw;
+        }
 
         if (Normalize(_config.MinimumFreeDiskSpaceToPrepareRecording) is { } minimumFreeDiskSpaceToPrepareRecording)
         {
@@ -385,10 +394,14 @@ public sealed class RKBasicRecorder : IAsyncDisposable
             lock (_stateLock)
                 _state = InternalState.Prepared;
 
-            // Screen failures after preparation abort the recording once it is running.
+            // Screen failures after preparation abort the recording once it is running, and fail the start before that.
             if (ScreenSession is not null)
             {
-                ScreenSession.RecordingFailed += (_, e) => _ = AbortAsync(AbortReason.Failed, e.Exception, e.Message);
+                ScreenSession.RecordingFailed += (_, e) =>
+                {
+                    lock (_stateLock) { if (_state == InternalState.Prepared) _screenEndedBeforeStart ??= e.Message; }
+                    _ = AbortAsync(AbortReason.Failed, e.Exception, e.Message);
+                };
             }
 
             // Snapshot StreamInfo at preparation time.
@@ -708,6 +721,9 @@ public sealed class RKBasicRecorder : IAsyncDisposable
                 case InternalState.StartFailed:
                 case InternalState.Stopped:
                 case InternalState.Aborted:
+                // A stop or abort in flight finalizes and disposes every session itself.
+                case InternalState.Stopping:
+                case InternalState.AbortingRecording:
                     return;
             }
         }
@@ -883,6 +899,7 @@ public sealed class RKBasicRecorder : IAsyncDisposable
         sb.AppendLine(videoFile);
 
         File.WriteAllText(outputPath, sb.ToString());
+        _config.Screen?.OnFileWritten?.Invoke(outputPath);
     }
 
     public record Result(string? CameraDirectory, string? ScreenDirectory, TimeSpan BundleDuration);

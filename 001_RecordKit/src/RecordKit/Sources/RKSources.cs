@@ -103,7 +103,7 @@ public sealed class RKSources : IDisposable
 			await init(ct);
 			return true;
 		}
-		catch (Exception ex)
+		catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
 		{
 			_logger.LogWarning(ex, "Discovery init for {Source} failed; source remains empty", name);
 			return false;
