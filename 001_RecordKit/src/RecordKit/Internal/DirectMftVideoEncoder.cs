@@ -1469,6 +1469,10 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                     break;
             }
         }
+        catch (IOException ioEx)
+        {
+            FailRecording(ioEx, "Muxer write failed (async output)");
+        }
         catch (Exception ex)
         {
             _logger.LogError(ex, "OnAsyncEvent failed");

@@ -110,6 +110,7 @@ public sealed class RKBasicRecorder : IAsyncDisposable
     private Task? _abortTask;
     private Result? _abortResult;
     private List<Exception> _abortErrors = [];
+    private readonly List<Exception> _stopWriteErrors = [];
     private long _latestScreenSrtTicks;
     private long _firstScreenSrtTicks;
     private Info? _preparedInfo;
@@ -558,6 +559,7 @@ public sealed class RKBasicRecorder : IAsyncDisposable
         var stopSw = Stopwatch.StartNew();
         _logger.LogInformation("RKBasicRecorder: stopping...");
         var (result, errors) = await FinalizeSessionsAsync();
+        lock (_stateLock) errors.AddRange(_stopWriteErrors);
         if (errors.Count > 0)
         {
             lock (_stateLock) _state = InternalState.StopFailed;
@@ -814,6 +816,8 @@ public sealed class RKBasicRecorder : IAsyncDisposable
     private void OnSessionWriteFailed(object? sender, WriteFailedEventArgs e)
     {
         var reason = e.IsDiskFull ? AbortReason.DiskFull : AbortReason.Failed;
+        // A segment lost while the sessions drain for a stop fails that stop; an abort would be ignored then.
+        lock (_stateLock) if (_state == InternalState.Stopping) { _stopWriteErrors.Add(e.Exception); return; }
         _ = Task.Run(() => AbortAsync(reason, e.Exception,
             e.IsDiskFull ? "Recording stopped because the disk is full." : "Recording stopped because a segment could not be written to disk."));
     }
