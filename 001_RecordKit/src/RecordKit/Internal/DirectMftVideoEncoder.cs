@@ -408,16 +408,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         finally
         {
             // An encoder still held here (disposed without FinalizeAsync) is released before MFShutdown.
-            lock (_processLock)
-            {
-                if (_eventGenerator != nint.Zero)
-                {
-                    Marshal.Release(_eventGenerator);
-                    _eventGenerator = nint.Zero;
-                }
-                try { if (_encoder != null) Marshal.ReleaseComObject(_encoder); } catch { }
-                _encoder = null;
-            }
+            ReleaseEncoder();
             // Release device manager on the worker thread
             if (_deviceManager != null)
             {
@@ -523,6 +514,18 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         {
             try { _muxer?.Stop(); } catch { }
             _muxer = null;
+            ReleaseEncoder();
+            _isAsync = false; // no more NeedInput events: the worker now releases queued frames directly
+        }
+        RecordingFailed?.Invoke(this, new RecordingFailedEventArgs(ex, message));
+    }
+
+    /// <summary>Releases the event generator and the encoder under the process lock, so the async callback
+    /// sees both or neither.</summary>
+    private void ReleaseEncoder()
+    {
+        lock (_processLock)
+        {
             if (_eventGenerator != nint.Zero)
             {
                 Marshal.Release(_eventGenerator);
@@ -530,9 +533,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             }
             try { if (_encoder != null) Marshal.ReleaseComObject(_encoder); } catch { }
             _encoder = null;
-            _isAsync = false; // no more NeedInput events: the worker now releases queued frames directly
         }
-        RecordingFailed?.Invoke(this, new RecordingFailedEventArgs(ex, message));
     }
 
     public void EndRecording(RecordingEndReason reason, string? detail = null)
@@ -1878,16 +1879,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL, UIntPtr.Zero); } catch { }
             try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL, UIntPtr.Zero); } catch { }
 
-            lock (_processLock)
-            {
-                if (_eventGenerator != nint.Zero)
-                {
-                    Marshal.Release(_eventGenerator);
-                    _eventGenerator = nint.Zero;
-                }
-                Marshal.ReleaseComObject(_encoder);
-                _encoder = null;
-            }
+            ReleaseEncoder();
         }
 
         int mp4SampleCount = _muxer?.SampleCount ?? 0;
