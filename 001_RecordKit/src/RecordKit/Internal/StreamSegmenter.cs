@@ -335,11 +335,11 @@ public sealed class StreamSegmenter : IDisposable
                 int ip = pos + 8, e = pos + (int)bs;
                 while (ip + 8 <= e)
                 {
-                    uint ib = ReadU32(data, ip);
-                    if (ib < 8) break;
-                    if (ReadBoxType(data, ip + 4) == "trex" && ib >= 32)
+                    uint innerBoxSize = ReadU32(data, ip);
+                    if (innerBoxSize < 8) break;
+                    if (ReadBoxType(data, ip + 4) == "trex" && innerBoxSize >= 32)
                         WriteU32(data, ip + 28, 0x00010000);
-                    ip += (int)ib;
+                    ip += (int)innerBoxSize;
                 }
             }
             pos += (int)bs;
@@ -372,11 +372,11 @@ public sealed class StreamSegmenter : IDisposable
 
                 while (ip + 8 <= end)
                 {
-                    uint ib = ReadU32(moof, ip);
-                    string ibt = ReadBoxType(moof, ip + 4);
-                    if (ib < 8) break;
+                    uint innerBoxSize = ReadU32(moof, ip);
+                    string innerBoxType = ReadBoxType(moof, ip + 4);
+                    if (innerBoxSize < 8) break;
 
-                    if (ibt == "tfhd")
+                    if (innerBoxType == "tfhd")
                     {
                         uint origFlags = ReadU32(moof, ip + 8);
                         uint flags = origFlags & 0x00FFFFFF;
@@ -384,7 +384,7 @@ public sealed class StreamSegmenter : IDisposable
 
                         bool hasBaseDataOffset = (flags & 0x00000001) != 0;
                         bool defaultBaseIsMoof = (flags & 0x00000002) != 0;
-                        currentTfhdDefaultDuration = ParseTfhdDefaultDuration(moof, ip, (int)ib);
+                        currentTfhdDefaultDuration = ParseTfhdDefaultDuration(moof, ip, (int)innerBoxSize);
 
                         if (hasBaseDataOffset && ip + 24 <= end)
                             currentTrafMoofPos = (long)ReadU32(moof, ip + 16) << 32 | ReadU32(moof, ip + 20);
@@ -396,7 +396,7 @@ public sealed class StreamSegmenter : IDisposable
                         int removedBytes = hasBaseDataOffset ? 8 : 0;
                         int addedBytes = defaultBaseIsMoof ? 0 : 4;
 
-                        WriteU32(ms, (uint)(ib - removedBytes + addedBytes));
+                        WriteU32(ms, (uint)(innerBoxSize - removedBytes + addedBytes));
                         WriteStr(ms, "tfhd");
                         WriteU32(ms, combined);
                         ms.Write(moof, ip + 12, 4);
@@ -404,7 +404,7 @@ public sealed class StreamSegmenter : IDisposable
                             WriteU32(ms, 1);
 
                         int payloadOffset = ip + 16 + removedBytes;
-                        int remaining = ip + (int)ib - payloadOffset;
+                        int remaining = ip + (int)innerBoxSize - payloadOffset;
                         if (remaining > 0) ms.Write(moof, payloadOffset, remaining);
 
                         _trackCumulativeDecodeTime.TryAdd(currentTrackId, 0);
@@ -416,14 +416,14 @@ public sealed class StreamSegmenter : IDisposable
                         ms.Write(new byte[3]);
                         WriteU64(ms, decodeTime);
                     }
-                    else if (ibt == "tfdt")
+                    else if (innerBoxType == "tfdt")
                     {
                         // Drop original tfdt
                     }
-                    else if (ibt == "trun")
+                    else if (innerBoxType == "trun")
                     {
                         int trunStart = (int)ms.Length;
-                        ms.Write(moof, ip, (int)ib);
+                        ms.Write(moof, ip, (int)innerBoxSize);
 
                         int trunFlags = (moof[ip + 9] << 16) | (moof[ip + 10] << 8) | moof[ip + 11];
                         if ((trunFlags & 0x01) != 0)
@@ -434,7 +434,7 @@ public sealed class StreamSegmenter : IDisposable
 
                         if (currentTrackId != 0)
                         {
-                            ulong sampleDurSum = CalculateTrunDuration(moof, ip, (int)ib);
+                            ulong sampleDurSum = CalculateTrunDuration(moof, ip, (int)innerBoxSize);
                             if (sampleDurSum == 0 && currentTfhdDefaultDuration != 0)
                             {
                                 uint sampleCount = ReadU32(moof, ip + 12);
@@ -445,7 +445,7 @@ public sealed class StreamSegmenter : IDisposable
                             if (_wallClock is not null && (trunFlags & 0x100) != 0 && sampleDurSum > 0)
                             {
                                 uint trackTs = _trackTimescale.TryGetValue(currentTrackId, out var t) ? t : _timescale;
-                                ulong corrected = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)ib, trunFlags, sampleDurSum, trackTs, currentTrackId);
+                                ulong corrected = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)innerBoxSize, trunFlags, sampleDurSum, trackTs, currentTrackId);
                                 sampleDurSum = corrected;
                             }
 
@@ -455,9 +455,9 @@ public sealed class StreamSegmenter : IDisposable
                     }
                     else
                     {
-                        ms.Write(moof, ip, (int)ib);
+                        ms.Write(moof, ip, (int)innerBoxSize);
                     }
-                    ip += (int)ib;
+                    ip += (int)innerBoxSize;
                 }
 
                 int trafFinalSize = (int)ms.Length;
@@ -677,21 +677,21 @@ public sealed class StreamSegmenter : IDisposable
                 uint tfhdDefaultDuration = 0;
                 while (ip + 8 <= end)
                 {
-                    uint ib = ReadU32(moof, ip);
-                    string ibt = ReadBoxType(moof, ip + 4);
-                    if (ib < 8)
+                    uint innerBoxSize = ReadU32(moof, ip);
+                    string innerBoxType = ReadBoxType(moof, ip + 4);
+                    if (innerBoxSize < 8)
                         break;
-                    if (ibt == "tfhd" && ip + 12 <= end)
+                    if (innerBoxType == "tfhd" && ip + 12 <= end)
                     {
                         trackId = ReadU32(moof, ip + 12);
-                        tfhdDefaultDuration = ParseTfhdDefaultDuration(moof, ip, (int)ib);
+                        tfhdDefaultDuration = ParseTfhdDefaultDuration(moof, ip, (int)innerBoxSize);
                     }
-                    else if (ibt == "trun")
+                    else if (innerBoxType == "trun")
                     {
-                        dur = CalculateTrunDuration(moof, ip, (int)ib);
+                        dur = CalculateTrunDuration(moof, ip, (int)innerBoxSize);
                         sc = ReadU32(moof, ip + 12);
                     }
-                    ip += (int)ib;
+                    ip += (int)innerBoxSize;
                 }
                 if (dur == 0 && tfhdDefaultDuration > 0 && sc > 0)
                     dur = (ulong)sc * tfhdDefaultDuration;
@@ -769,24 +769,24 @@ public sealed class StreamSegmenter : IDisposable
                 int mp = pos + 8, me = pos + (int)bs;
                 while (mp + 8 <= me)
                 {
-                    uint ibs = ReadU32(data, mp);
-                    var ibt = ReadBoxType(data, mp + 4);
-                    if (ibs < 8 || mp + ibs > me) break;
-                    if (ibt == "mdhd")
+                    uint innerBoxSize = ReadU32(data, mp);
+                    var innerBoxType = ReadBoxType(data, mp + 4);
+                    if (innerBoxSize < 8 || mp + innerBoxSize > me) break;
+                    if (innerBoxType == "mdhd")
                     {
                         int v = data[mp + 8];
                         int ts = v == 0 ? mp + 20 : mp + 28;
-                        if (ts + 4 <= mp + ibs) mdhdTimescale = ReadU32(data, ts);
+                        if (ts + 4 <= mp + innerBoxSize) mdhdTimescale = ReadU32(data, ts);
                     }
-                    else if (ibt == "hdlr" && handlerType != null)
+                    else if (innerBoxType == "hdlr" && handlerType != null)
                     {
-                        if (mp + 20 <= mp + ibs)
+                        if (mp + 20 <= mp + innerBoxSize)
                         {
                             var ht = ReadBoxType(data, mp + 16);
                             isTarget = ht == handlerType;
                         }
                     }
-                    mp += (int)ibs;
+                    mp += (int)innerBoxSize;
                 }
             }
             pos += (int)bs;
