@@ -292,20 +292,20 @@ public sealed class StreamSegmenter : IDisposable
         int offset = 0;
         while (offset + 8 <= initData.Length)
         {
-            uint bs = ReadU32(initData, offset);
-            if (bs < 8 || offset + bs > initData.Length) break;
+            uint boxSize = ReadU32(initData, offset);
+            if (boxSize < 8 || offset + boxSize > initData.Length) break;
             var boxType = ReadBoxType(initData, offset + 4);
 
             if (boxType == "ftyp")
                 WriteFtyp(ms);
             else
             {
-                var box = new byte[(int)bs];
-                Array.Copy(initData, offset, box, 0, (int)bs);
-                if (boxType == "moov") FixMoovTrex(box, 0, (int)bs);
+                var box = new byte[(int)boxSize];
+                Array.Copy(initData, offset, box, 0, (int)boxSize);
+                if (boxType == "moov") FixMoovTrex(box, 0, (int)boxSize);
                 ms.Write(box, 0, box.Length);
             }
-            offset += (int)bs;
+            offset += (int)boxSize;
         }
         return ms.ToArray();
     }
@@ -327,12 +327,12 @@ public sealed class StreamSegmenter : IDisposable
         int pos = moovStart + 8, end = moovStart + moovSize;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            if (bs < 8 || pos + bs > end) break;
-            var bt = ReadBoxType(data, pos + 4);
-            if (bt == "mvex")
+            uint boxSize = ReadU32(data, pos);
+            if (boxSize < 8 || pos + boxSize > end) break;
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxType == "mvex")
             {
-                int ip = pos + 8, e = pos + (int)bs;
+                int ip = pos + 8, e = pos + (int)boxSize;
                 while (ip + 8 <= e)
                 {
                     uint innerBoxSize = ReadU32(data, ip);
@@ -342,7 +342,7 @@ public sealed class StreamSegmenter : IDisposable
                     ip += (int)innerBoxSize;
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
     }
 
@@ -356,16 +356,16 @@ public sealed class StreamSegmenter : IDisposable
 
         while (pos + 8 <= moof.Length)
         {
-            uint bs = ReadU32(moof, pos);
-            string bt = ReadBoxType(moof, pos + 4);
-            if (bs < 8) break;
+            uint boxSize = ReadU32(moof, pos);
+            string boxType = ReadBoxType(moof, pos + 4);
+            if (boxSize < 8) break;
 
-            if (bt == "traf")
+            if (boxType == "traf")
             {
                 int trafSizeOffset = (int)ms.Length;
                 ms.Write(moof, pos, 8);
 
-                int ip = pos + 8, end = pos + (int)bs;
+                int ip = pos + 8, end = pos + (int)boxSize;
                 uint currentTrackId = 0;
                 long currentTrafMoofPos = moofStreamPosition;
                 uint currentTfhdDefaultDuration = 0;
@@ -466,9 +466,9 @@ public sealed class StreamSegmenter : IDisposable
             }
             else
             {
-                ms.Write(moof, pos, (int)bs);
+                ms.Write(moof, pos, (int)boxSize);
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
 
         var outputData = ms.ToArray();
@@ -490,11 +490,11 @@ public sealed class StreamSegmenter : IDisposable
         int pos = 8;
         while (pos + 8 <= moof.Length)
         {
-            uint bs = ReadU32(moof, pos);
-            string bt = ReadBoxType(moof, pos + 4);
-            if (bs < 8) break;
-            if (bt == "traf" && CheckTrafHasKeyframe(moof, pos, (int)bs)) return true;
-            pos += (int)bs;
+            uint boxSize = ReadU32(moof, pos);
+            string boxType = ReadBoxType(moof, pos + 4);
+            if (boxSize < 8) break;
+            if (boxType == "traf" && CheckTrafHasKeyframe(moof, pos, (int)boxSize)) return true;
+            pos += (int)boxSize;
         }
         return false;
     }
@@ -507,10 +507,10 @@ public sealed class StreamSegmenter : IDisposable
 
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            if (bs < 8) break;
-            var bt = ReadBoxType(data, pos + 4);
-            if (bt == "tfhd")
+            uint boxSize = ReadU32(data, pos);
+            if (boxSize < 8) break;
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxType == "tfhd")
             {
                 uint fl = ReadU32(data, pos + 8) & 0x00FFFFFF;
                 int hp = pos + 16;
@@ -518,14 +518,14 @@ public sealed class StreamSegmenter : IDisposable
                 if ((fl & 0x02) != 0) hp += 4;
                 if ((fl & 0x08) != 0) hp += 4;
                 if ((fl & 0x10) != 0) hp += 4;
-                if ((fl & 0x20) != 0 && hp + 4 <= pos + (int)bs)
+                if ((fl & 0x20) != 0 && hp + 4 <= pos + (int)boxSize)
                     defFlags = ReadU32(data, hp);
             }
-            else if (bt == "trun")
+            else if (boxType == "trun")
             {
-                trunStart = pos; trunSize = (int)bs;
+                trunStart = pos; trunSize = (int)boxSize;
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         if (trunStart < 0) return false;
 
@@ -664,13 +664,13 @@ public sealed class StreamSegmenter : IDisposable
         double audioDuration = 0;
         while (pos + 8 <= moof.Length)
         {
-            uint bs = ReadU32(moof, pos);
-            string bt = ReadBoxType(moof, pos + 4);
-            if (bs < 8)
+            uint boxSize = ReadU32(moof, pos);
+            string boxType = ReadBoxType(moof, pos + 4);
+            if (boxSize < 8)
                 break;
-            if (bt == "traf")
+            if (boxType == "traf")
             {
-                int ip = pos + 8, end = pos + (int)bs;
+                int ip = pos + 8, end = pos + (int)boxSize;
                 uint trackId = 0, defFlags = 0;
                 ulong dur = 0;
                 uint sc = 0;
@@ -707,7 +707,7 @@ public sealed class StreamSegmenter : IDisposable
                         audioDuration = sec;
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         return videoDuration > 0 ? videoDuration : audioDuration;
     }
@@ -717,32 +717,32 @@ public sealed class StreamSegmenter : IDisposable
         int pos = moovOffset + 8, end = moovOffset + moovSize;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            var bt = ReadBoxType(data, pos + 4);
-            if (bs < 8 || pos + bs > end) break;
-            if (bt == "trak")
+            uint boxSize = ReadU32(data, pos);
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxSize < 8 || pos + boxSize > end) break;
+            if (boxType == "trak")
             {
-                var (ts, trackId) = ExtractFromTrak(data, pos, (int)bs, "vide");
+                var (ts, trackId) = ExtractFromTrak(data, pos, (int)boxSize, "vide");
                 if (ts != 0) return (ts, trackId);
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         pos = moovOffset + 8;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            var bt = ReadBoxType(data, pos + 4);
-            if (bs < 8 || pos + bs > end) break;
-            if (bt == "trak")
+            uint boxSize = ReadU32(data, pos);
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxSize < 8 || pos + boxSize > end) break;
+            if (boxType == "trak")
             {
-                var (ts, trackId) = ExtractFromTrak(data, pos, (int)bs, null);
+                var (ts, trackId) = ExtractFromTrak(data, pos, (int)boxSize, null);
                 if (ts != 0)
                 {
                     _logger.LogDebug("Using non-video trak timescale {TS}, trackId={Id} as fallback", ts, trackId);
                     return (ts, trackId);
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         return (FindMvhdTimescale(data, moovOffset + 8, end), 0);
     }
@@ -755,18 +755,18 @@ public sealed class StreamSegmenter : IDisposable
         bool isTarget = handlerType == null;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            var bt = ReadBoxType(data, pos + 4);
-            if (bs < 8 || pos + bs > end) break;
-            if (bt == "tkhd")
+            uint boxSize = ReadU32(data, pos);
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxSize < 8 || pos + boxSize > end) break;
+            if (boxType == "tkhd")
             {
                 int v = data[pos + 8];
                 int cp = v == 0 ? pos + 20 : pos + 28;
-                if (cp + 4 <= pos + bs) trackId = ReadU32(data, cp);
+                if (cp + 4 <= pos + boxSize) trackId = ReadU32(data, cp);
             }
-            else if (bt == "mdia")
+            else if (boxType == "mdia")
             {
-                int mp = pos + 8, me = pos + (int)bs;
+                int mp = pos + 8, me = pos + (int)boxSize;
                 while (mp + 8 <= me)
                 {
                     uint innerBoxSize = ReadU32(data, mp);
@@ -789,7 +789,7 @@ public sealed class StreamSegmenter : IDisposable
                     mp += (int)innerBoxSize;
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         return isTarget && mdhdTimescale > 0 ? (mdhdTimescale, trackId) : (0, 0);
     }
@@ -799,19 +799,19 @@ public sealed class StreamSegmenter : IDisposable
         int pos = moovOffset + 8, end = moovOffset + moovSize;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            var bt = ReadBoxType(data, pos + 4);
-            if (bs < 8 || pos + bs > end) break;
-            if (bt == "trak")
+            uint boxSize = ReadU32(data, pos);
+            var boxType = ReadBoxType(data, pos + 4);
+            if (boxSize < 8 || pos + boxSize > end) break;
+            if (boxType == "trak")
             {
-                var (ts, trackId) = ExtractFromTrak(data, pos, (int)bs, null);
+                var (ts, trackId) = ExtractFromTrak(data, pos, (int)boxSize, null);
                 if (ts > 0 && trackId != 0)
                 {
                     _trackTimescale[trackId] = ts;
                     _logger.LogDebug("Track {Id}: timescale={TS}", trackId, ts);
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
     }
 
@@ -820,20 +820,20 @@ public sealed class StreamSegmenter : IDisposable
         int pos = start;
         while (pos + 8 <= end)
         {
-            uint bs = ReadU32(data, pos);
-            if (bs < 8 || pos + bs > end) break;
+            uint boxSize = ReadU32(data, pos);
+            if (boxSize < 8 || pos + boxSize > end) break;
             if (ReadBoxType(data, pos + 4) == "mvhd")
             {
                 int v = data[pos + 8];
                 int tp = v == 0 ? pos + 20 : pos + 28;
-                if (tp + 4 <= pos + bs)
+                if (tp + 4 <= pos + boxSize)
                 {
                     uint ts = ReadU32(data, tp);
                     _logger.LogDebug("Using mvhd timescale {TS} as fallback (mdhd not found)", ts);
                     return ts;
                 }
             }
-            pos += (int)bs;
+            pos += (int)boxSize;
         }
         return DefaultTimescale;
     }
