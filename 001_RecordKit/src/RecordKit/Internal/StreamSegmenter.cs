@@ -351,7 +351,7 @@ public sealed class StreamSegmenter : IDisposable
         var ms = new MemoryStream();
         ms.Write(moof, 0, 8);
         int pos = 8;
-        var base64PatchOffsets = new List<(int relativeOffset, long absoluteTarget)>();
+        var dataOffsetPatches = new List<(int relativeOffset, long absoluteTarget)>();
         int originalTotalSize = moof.Length;
 
         while (pos + 8 <= moof.Length)
@@ -428,8 +428,8 @@ public sealed class StreamSegmenter : IDisposable
                         int trunFlags = (moof[ip + 9] << 16) | (moof[ip + 10] << 8) | moof[ip + 11];
                         if ((trunFlags & 0x01) != 0)
                         {
-                            int tro = (int)ReadU32(moof, ip + 16);
-                            base64PatchOffsets.Add((trunStart + 16, currentTrafMoofPos + tro));
+                            int dataOffset = (int)ReadU32(moof, ip + 16);
+                            dataOffsetPatches.Add((trunStart + 16, currentTrafMoofPos + dataOffset));
                         }
 
                         if (currentTrackId != 0)
@@ -476,7 +476,7 @@ public sealed class StreamSegmenter : IDisposable
         uint newTotal = (uint)outputData.Length;
         int delta = (int)newTotal - originalTotalSize;
 
-        foreach (var (relativeOffset, absoluteTarget) in base64PatchOffsets)
+        foreach (var (relativeOffset, absoluteTarget) in dataOffsetPatches)
         {
             if (relativeOffset + 4 > outputData.Length) continue;
             uint patchedOff = (uint)(absoluteTarget - moofStreamPosition) + (uint)delta;
