@@ -445,8 +445,7 @@ public sealed class StreamSegmenter : IDisposable
                             if (_wallClock is not null && (trunFlags & 0x100) != 0 && sampleDurSum > 0)
                             {
                                 uint trackTs = _trackTimescale.TryGetValue(currentTrackId, out var t) ? t : _timescale;
-                                ulong corrected = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)innerBoxSize, trunFlags, sampleDurSum, trackTs, currentTrackId);
-                                sampleDurSum = corrected;
+                                sampleDurSum = CorrectTrunDurations(ms.GetBuffer(), trunStart, (int)innerBoxSize, trunFlags, sampleDurSum, trackTs, currentTrackId);
                             }
 
                             _trackCumulativeDecodeTime.TryAdd(currentTrackId, 0);
@@ -671,7 +670,7 @@ public sealed class StreamSegmenter : IDisposable
             if (boxType == "traf")
             {
                 int ip = pos + 8, end = pos + (int)boxSize;
-                uint trackId = 0, defFlags = 0;
+                uint trackId = 0;
                 ulong dur = 0;
                 uint sc = 0;
                 uint tfhdDefaultDuration = 0;

@@ -62,8 +62,7 @@ internal sealed class RecordingTimelineBoundedAudioStream
             _timeline.Update();
             if (!_timeline.IsStopped) throw new InvalidOperationException("Timeline must be stopped before Finish().");
             // Move to last interval, without a format if nothing has been appended yet.
-            RecordingInterval lastInterval = _timeline.LastInterval;
-            MoveTo(lastInterval, _lastAppended?.Format);
+            MoveTo(_timeline.LastInterval, _lastAppended?.Format);
             if (_timeline.LastInterval.IsFinished)
             {
                 Emit(_intervalStream.Finish());
