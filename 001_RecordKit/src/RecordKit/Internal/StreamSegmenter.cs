@@ -34,7 +34,7 @@ public sealed class StreamSegmenter : IDisposable
     private readonly Dictionary<uint, ulong> _cumulativeOriginalTrunTicks = new();
     private ulong _cumulativeCorrectedTrunTicks;
     private long _durationRoundingRemainder;
-    private uint _timescale = 10_000;
+    private uint _timescale = DefaultTimescale;
     private const uint DefaultTimescale = 10_000;
     private uint _videoTrackId;
     private readonly Dictionary<uint, uint> _trackTimescale = new();

@@ -67,6 +67,6 @@ internal sealed class TrackTimeline
 
     private long Round(long ticks100ns) =>
         ticks100ns >= 0
-            ? (ticks100ns * _timescale + 5_000_000) / 10_000_000
-            : -((-ticks100ns * _timescale + 5_000_000) / 10_000_000);
+            ? (ticks100ns * _timescale + 5_000_000) / TimeSpan.TicksPerSecond
+            : -((-ticks100ns * _timescale + 5_000_000) / TimeSpan.TicksPerSecond);
 }
