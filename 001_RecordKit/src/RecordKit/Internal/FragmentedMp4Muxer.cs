@@ -366,7 +366,7 @@ public sealed class FragmentedMp4Muxer : IDisposable
         var dataPayload = new MemoryStream();
         WriteUInt32(dataPayload, 0x00000001); // version=0, flags=1 (UTF-8)
         WriteUInt32(dataPayload, 0x00000000); // reserved
-        var valueBytes = Encoding.UTF8.GetBytes("Melrilia for Windows / DirectMft");
+        var valueBytes = Encoding.UTF8.GetBytes(Mp4MuxerInfo.EncoderName);
         dataPayload.Write(valueBytes, 0, valueBytes.Length);
         WriteBox(dataBox, "data", dataPayload.ToArray());
 
