@@ -511,14 +511,14 @@ public sealed class StreamSegmenter : IDisposable
             var boxType = ReadBoxType(data, pos + 4);
             if (boxType == "tfhd")
             {
-                uint fl = ReadU32(data, pos + 8) & 0x00FFFFFF;
-                int hp = pos + 16;
-                if ((fl & 0x01) != 0) hp += 8;
-                if ((fl & 0x02) != 0) hp += 4;
-                if ((fl & 0x08) != 0) hp += 4;
-                if ((fl & 0x10) != 0) hp += 4;
-                if ((fl & 0x20) != 0 && hp + 4 <= pos + (int)boxSize)
-                    defFlags = ReadU32(data, hp);
+                uint tfhdFlags = ReadU32(data, pos + 8) & 0x00FFFFFF;
+                int tfhdFieldPos = pos + 16;
+                if ((tfhdFlags & 0x01) != 0) tfhdFieldPos += 8;
+                if ((tfhdFlags & 0x02) != 0) tfhdFieldPos += 4;
+                if ((tfhdFlags & 0x08) != 0) tfhdFieldPos += 4;
+                if ((tfhdFlags & 0x10) != 0) tfhdFieldPos += 4;
+                if ((tfhdFlags & 0x20) != 0 && tfhdFieldPos + 4 <= pos + (int)boxSize)
+                    defFlags = ReadU32(data, tfhdFieldPos);
             }
             else if (boxType == "trun")
             {
@@ -528,27 +528,27 @@ public sealed class StreamSegmenter : IDisposable
         }
         if (trunStart < 0) return false;
 
-        int tf = (data[trunStart + 9] << 16) | (data[trunStart + 10] << 8) | data[trunStart + 11];
-        uint sc = ReadU32(data, trunStart + 12);
-        if (sc == 0) return false;
+        int trunFlags = (data[trunStart + 9] << 16) | (data[trunStart + 10] << 8) | data[trunStart + 11];
+        uint sampleCount = ReadU32(data, trunStart + 12);
+        if (sampleCount == 0) return false;
 
-        int sp = trunStart + 16;
-        if ((tf & 0x01) != 0) sp += 4;
+        int trunFieldPos = trunStart + 16;
+        if ((trunFlags & 0x01) != 0) trunFieldPos += 4;
 
-        uint sf;
-        if ((tf & 0x04) != 0) sf = ReadU32(data, sp);
-        else if ((tf & 0x400) != 0)
+        uint firstSampleFlags;
+        if ((trunFlags & 0x04) != 0) firstSampleFlags = ReadU32(data, trunFieldPos);
+        else if ((trunFlags & 0x400) != 0)
         {
-            int op = sp;
-            if ((tf & 0x100) != 0) op += 4;
-            if ((tf & 0x200) != 0) op += 4;
-            sf = op + 4 <= trunStart + trunSize ? ReadU32(data, op) : defFlags;
+            int sampleFlagsPos = trunFieldPos;
+            if ((trunFlags & 0x100) != 0) sampleFlagsPos += 4;
+            if ((trunFlags & 0x200) != 0) sampleFlagsPos += 4;
+            firstSampleFlags = sampleFlagsPos + 4 <= trunStart + trunSize ? ReadU32(data, sampleFlagsPos) : defFlags;
         }
-        else sf = defFlags;
+        else firstSampleFlags = defFlags;
 
-        bool isNkf = (sf & 0x00010000) != 0;
-        byte dep = (byte)((sf >> 24) & 3);
-        return !isNkf || dep == 2;
+        bool isNonSyncSample = (firstSampleFlags & 0x00010000) != 0;
+        byte dependsOn = (byte)((firstSampleFlags >> 24) & 3);
+        return !isNonSyncSample || dependsOn == 2;
     }
 
     private static uint ParseTfhdDefaultDuration(byte[] data, int tfhdStart, int tfhdSize)
@@ -637,9 +637,9 @@ public sealed class StreamSegmenter : IDisposable
         {
             uint orig = ReadU32(buf, pos);
             // Track remainder for even distribution.
-            long corrected8 = (long)(orig * ratio * 65536.0) + _durationRoundingRemainder;
-            uint corrected = (uint)(corrected8 / 65536);
-            _durationRoundingRemainder = corrected8 - corrected * 65536;
+            long correctedFixedPoint = (long)(orig * ratio * 65536.0) + _durationRoundingRemainder;
+            uint corrected = (uint)(correctedFixedPoint / 65536);
+            _durationRoundingRemainder = correctedFixedPoint - corrected * 65536;
             if (corrected == 0 && orig != 0) corrected = 1;
             WriteU32(buf, pos, corrected);
             correctedTotal += corrected;
@@ -672,7 +672,7 @@ public sealed class StreamSegmenter : IDisposable
                 int ip = pos + 8, end = pos + (int)boxSize;
                 uint trackId = 0;
                 ulong dur = 0;
-                uint sc = 0;
+                uint sampleCount = 0;
                 uint tfhdDefaultDuration = 0;
                 while (ip + 8 <= end)
                 {
@@ -688,12 +688,12 @@ public sealed class StreamSegmenter : IDisposable
                     else if (innerBoxType == "trun")
                     {
                         dur = CalculateTrunDuration(moof, ip, (int)innerBoxSize);
-                        sc = ReadU32(moof, ip + 12);
+                        sampleCount = ReadU32(moof, ip + 12);
                     }
                     ip += (int)innerBoxSize;
                 }
-                if (dur == 0 && tfhdDefaultDuration > 0 && sc > 0)
-                    dur = (ulong)sc * tfhdDefaultDuration;
+                if (dur == 0 && tfhdDefaultDuration > 0 && sampleCount > 0)
+                    dur = (ulong)sampleCount * tfhdDefaultDuration;
                 if (dur > 0)
                 {
                     // Use per-track timescale from mdhd; fall back to global video timescale
@@ -760,8 +760,8 @@ public sealed class StreamSegmenter : IDisposable
             if (boxType == "tkhd")
             {
                 int v = data[pos + 8];
-                int cp = v == 0 ? pos + 20 : pos + 28;
-                if (cp + 4 <= pos + boxSize) trackId = ReadU32(data, cp);
+                int trackIdPos = v == 0 ? pos + 20 : pos + 28;
+                if (trackIdPos + 4 <= pos + boxSize) trackId = ReadU32(data, trackIdPos);
             }
             else if (boxType == "mdia")
             {
@@ -774,8 +774,8 @@ public sealed class StreamSegmenter : IDisposable
                     if (innerBoxType == "mdhd")
                     {
                         int v = data[mp + 8];
-                        int ts = v == 0 ? mp + 20 : mp + 28;
-                        if (ts + 4 <= mp + innerBoxSize) mdhdTimescale = ReadU32(data, ts);
+                        int timescalePos = v == 0 ? mp + 20 : mp + 28;
+                        if (timescalePos + 4 <= mp + innerBoxSize) mdhdTimescale = ReadU32(data, timescalePos);
                     }
                     else if (innerBoxType == "hdlr" && handlerType != null)
                     {
@@ -824,10 +824,10 @@ public sealed class StreamSegmenter : IDisposable
             if (ReadBoxType(data, pos + 4) == "mvhd")
             {
                 int v = data[pos + 8];
-                int tp = v == 0 ? pos + 20 : pos + 28;
-                if (tp + 4 <= pos + boxSize)
+                int timescalePos = v == 0 ? pos + 20 : pos + 28;
+                if (timescalePos + 4 <= pos + boxSize)
                 {
-                    uint ts = ReadU32(data, tp);
+                    uint ts = ReadU32(data, timescalePos);
                     _logger.LogDebug("Using mvhd timescale {TS} as fallback (mdhd not found)", ts);
                     return ts;
                 }
