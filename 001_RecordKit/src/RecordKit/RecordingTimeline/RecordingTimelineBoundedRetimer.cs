@@ -32,7 +32,7 @@ internal sealed class RecordingTimelineBoundedRetimer<TItem>
     /// </summary>
     private (TimelineItemPosition position, TItem item, TimeSpan time)? _stashedRepeat;
     private bool _finished;
-    private bool _ctxSuppressRepeats;
+    private bool _suppressRepeats;
 
     /// <summary>Has the current inner retimer emitted its last output?</summary>
     public bool IsFinished { get { lock (_lock) { return _intervalRetimer.IsFinished; } } }
@@ -73,7 +73,7 @@ internal sealed class RecordingTimelineBoundedRetimer<TItem>
                 _timeline.Update();
                 RecordingInterval interval = _timeline.RelevantInterval(time);
                 bool didReuseFiller = SetUpInnerRetimer(interval, (item, time));
-                _ctxSuppressRepeats = false;
+                _suppressRepeats = false;
                 _intervalRetimer.Append((didReuseFiller, item), time);
                 ReplaceLastAppended(item, time);
             }
@@ -97,7 +97,7 @@ internal sealed class RecordingTimelineBoundedRetimer<TItem>
             if (_timeline.LastInterval.IsFinished)
             {
                 // Emit last item
-                _ctxSuppressRepeats = false;
+                _suppressRepeats = false;
                 _intervalRetimer.Finish();
             }
             else if (_stashedRepeat is (TimelineItemPosition position, TItem item, TimeSpan time) stashed)
@@ -135,17 +135,17 @@ internal sealed class RecordingTimelineBoundedRetimer<TItem>
         bool didReuseFiller = false;
         if (_intervalRetimer.LastAppendedItemTime is null && newItem is (TItem refItem, TimeSpan refTime))
         {
-            _ctxSuppressRepeats = true;
+            _suppressRepeats = true;
             _intervalRetimer.Append((false, refItem), refTime);
             didReuseFiller = true;
         }
-        _ctxSuppressRepeats = true;
+        _suppressRepeats = true;
         _intervalRetimer.Finish();
         _intervalRetimer = NewInnerRetimer(interval);
 
         if (_lastAppended is (TItem item, TimeSpan time))
         {
-            _ctxSuppressRepeats = false;
+            _suppressRepeats = false;
             _intervalRetimer.Append((true, item), time);
         }
         return didReuseFiller;
@@ -166,7 +166,7 @@ internal sealed class RecordingTimelineBoundedRetimer<TItem>
         else if (_lastEmitted.Value.intervalIndex != _intervalRetimer.IntervalIndex) outputPosition = TimelineItemPosition.FirstAfterDiscontinuation;
         else outputPosition = TimelineItemPosition.Subsequent;
 
-        if (position == ItemPosition.SubsequentRepeat && _ctxSuppressRepeats)
+        if (position == ItemPosition.SubsequentRepeat && _suppressRepeats)
         {
             _onItemAddRef?.Invoke(item);
             if (_stashedRepeat is not null) _onItemDiscarded?.Invoke(_stashedRepeat.Value.item);
