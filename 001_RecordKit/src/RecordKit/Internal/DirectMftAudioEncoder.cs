@@ -55,10 +55,10 @@ public sealed class DirectMftAudioEncoder : IDisposable
 
     // Audio MFT message constants
     private const uint MFT_MESSAGE_NOTIFY_BEGIN_STREAMING = 0x10000000;
-    private const uint MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL = 0x10000001;
-    private const uint MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL = 0x10000002;
-    private const uint MFT_MESSAGE_NOTIFY_START_OF_STREAMING_LOCAL = 0x10000003;
-    private const uint MFT_MESSAGE_COMMAND_DRAIN_LOCAL = 1;
+    private const uint MFT_MESSAGE_NOTIFY_END_STREAMING = 0x10000001;
+    private const uint MFT_MESSAGE_NOTIFY_END_OF_STREAM = 0x10000002;
+    private const uint MFT_MESSAGE_NOTIFY_START_OF_STREAM = 0x10000003;
+    private const uint MFT_MESSAGE_COMMAND_DRAIN = 1;
     private const int MF_E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
 
     /// <summary>AudioSpecificConfig for the encoded AAC stream.</summary>
@@ -298,7 +298,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
         Marshal.ReleaseComObject(actualOutputType);
 
         _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, UIntPtr.Zero);
-        _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAMING_LOCAL, UIntPtr.Zero);
+        _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM, UIntPtr.Zero);
 
         // Cache output buffer size from stream info (for caller-allocated output samples)
         _encoder.GetOutputStreamInfo(_outputStreamId, out var outputStreamInfo);
@@ -566,7 +566,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
             // Send drain command to flush buffered frames
             try
             {
-                _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN_LOCAL, UIntPtr.Zero);
+                _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN, UIntPtr.Zero);
             }
             catch { }
 
@@ -574,13 +574,13 @@ public sealed class DirectMftAudioEncoder : IDisposable
 
             try
             {
-                _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL, UIntPtr.Zero);
+                _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM, UIntPtr.Zero);
             }
             catch { }
 
             try
             {
-                _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL, UIntPtr.Zero);
+                _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING, UIntPtr.Zero);
             }
             catch { }
 

@@ -66,10 +66,10 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
     // MFT message constants
     private const uint MFT_MESSAGE_NOTIFY_BEGIN_STREAMING = 0x10000000;
-    private const uint MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL = 0x10000001;
-    private const uint MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL = 0x10000002;
-    private const uint MFT_MESSAGE_NOTIFY_START_OF_STREAMING_LOCAL = 0x10000003;
-    private const uint MFT_MESSAGE_COMMAND_DRAIN_LOCAL = 1;
+    private const uint MFT_MESSAGE_NOTIFY_END_STREAMING = 0x10000001;
+    private const uint MFT_MESSAGE_NOTIFY_END_OF_STREAM = 0x10000002;
+    private const uint MFT_MESSAGE_NOTIFY_START_OF_STREAM = 0x10000003;
+    private const uint MFT_MESSAGE_COMMAND_DRAIN = 1;
 
     // MFT_OUTPUT_STREAM_FLAGS
     private const uint MFT_OUTPUT_STREAM_PROVIDES_SAMPLES = 0x100;
@@ -869,7 +869,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
         // Begin streaming
         encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, UIntPtr.Zero);
-        encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAMING_LOCAL, UIntPtr.Zero);
+        encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM, UIntPtr.Zero);
 
         encoder.GetOutputStreamInfo(0, out MftInteropHelpers.MFT_OUTPUT_STREAM_INFO output_info);
         _outputProvidesSamples = (output_info.dwFlags & MFT_OUTPUT_STREAM_PROVIDES_SAMPLES) != 0;
@@ -1866,18 +1866,18 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                 // MFT to drain, wait (bounded) for the event, then fall through
                 // to END_OF_STREAM.
                 _drainComplete.Reset();
-                try { _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN_LOCAL, UIntPtr.Zero); } catch { }
+                try { _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN, UIntPtr.Zero); } catch { }
                 if (!_drainComplete.Wait(5000))
                     _logger.LogWarning("Async drain did not complete within 5s — finalising anyway");
             }
             else
             {
-                try { _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN_LOCAL, UIntPtr.Zero); } catch { }
+                try { _encoder.ProcessMessage(MFT_MESSAGE_COMMAND_DRAIN, UIntPtr.Zero); } catch { }
                 DrainOutput();
             }
 
-            try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM_LOCAL, UIntPtr.Zero); } catch { }
-            try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING_LOCAL, UIntPtr.Zero); } catch { }
+            try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_OF_STREAM, UIntPtr.Zero); } catch { }
+            try { _encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING, UIntPtr.Zero); } catch { }
 
             ReleaseEncoder();
         }
