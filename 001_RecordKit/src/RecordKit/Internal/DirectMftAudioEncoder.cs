@@ -209,14 +209,14 @@ public sealed class DirectMftAudioEncoder : IDisposable
     /// </summary>
     private void InitializeInternal(uint bitrate)
     {
-        var inputType = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
+        var outputTypeInfo = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
         {
             guidMajorType = MediaFoundationGuids.MFMediaType_Audio,
             guidSubtype = MediaFoundationGuids.MFAudioFormat_AAC
         };
 
-        IntPtr pInput = Marshal.AllocHGlobal(Marshal.SizeOf<MftInteropHelpers.MFT_REGISTER_TYPE_INFO>());
-        Marshal.StructureToPtr(inputType, pInput, false);
+        IntPtr pOutputTypeInfo = Marshal.AllocHGlobal(Marshal.SizeOf<MftInteropHelpers.MFT_REGISTER_TYPE_INFO>());
+        Marshal.StructureToPtr(outputTypeInfo, pOutputTypeInfo, false);
 
         try
         {
@@ -225,7 +225,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
                 MediaFoundationGuids.MFT_CATEGORY_AUDIO_ENCODER,
                 flags,
                 IntPtr.Zero,
-                pInput,
+                pOutputTypeInfo,
                 out IntPtr pActivate,
                 out uint count);
 
@@ -254,7 +254,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
         }
         finally
         {
-            Marshal.FreeHGlobal(pInput);
+            Marshal.FreeHGlobal(pOutputTypeInfo);
         }
 
         // Stream IDs

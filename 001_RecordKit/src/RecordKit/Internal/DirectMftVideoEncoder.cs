@@ -1698,13 +1698,13 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             attrs.SetUINT64(in MediaFoundationGuids.MFT_ENUM_ADAPTER_LUID, (ulong)luid);
 
             // Query H.264 encoders bound to this adapter
-            var inputType = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
+            var outputType = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
             {
                 guidMajorType = MediaFoundationGuids.MFMediaType_Video,
                 guidSubtype = MediaFoundationGuids.MFVideoFormat_H264
             };
             nint typePtr = Marshal.AllocHGlobal(Marshal.SizeOf<MftInteropHelpers.MFT_REGISTER_TYPE_INFO>());
-            Marshal.StructureToPtr(inputType, typePtr, false);
+            Marshal.StructureToPtr(outputType, typePtr, false);
 
             try
             {

@@ -721,13 +721,13 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
     private string? ResolveFriendlyNameByHardwareUrl(string? hwUrl)
     {
         if (string.IsNullOrEmpty(hwUrl)) return null;
-        var inputInfo = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
+        var outputTypeInfo = new MftInteropHelpers.MFT_REGISTER_TYPE_INFO
         {
             guidMajorType = MediaFoundationGuids.MFMediaType_Video,
             guidSubtype = _codec == VideoCodec.Hevc ? MFVideoFormat_HEVC : MediaFoundationGuids.MFVideoFormat_H264
         };
-        var inputInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<MftInteropHelpers.MFT_REGISTER_TYPE_INFO>());
-        Marshal.StructureToPtr(inputInfo, inputInfoPtr, false);
+        var outputTypeInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<MftInteropHelpers.MFT_REGISTER_TYPE_INFO>());
+        Marshal.StructureToPtr(outputTypeInfo, outputTypeInfoPtr, false);
         try
         {
             const uint MFT_ENUM_FLAG_SYNCMFT = 0x00000001, MFT_ENUM_FLAG_ASYNCMFT = 0x00000002,
@@ -735,7 +735,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
             var hr = MediaFoundationInterop.MFTEnumEx(
                 MediaFoundationGuids.MFT_CATEGORY_VIDEO_ENCODER,
                 MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_ASYNCMFT | MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SORTANDFILTER,
-                IntPtr.Zero, inputInfoPtr, out var pActivates, out var count);
+                IntPtr.Zero, outputTypeInfoPtr, out var pActivates, out var count);
             if (hr != 0 || count == 0) return null;
             try
             {
@@ -772,7 +772,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         }
         finally
         {
-            Marshal.FreeHGlobal(inputInfoPtr);
+            Marshal.FreeHGlobal(outputTypeInfoPtr);
         }
     }
 
