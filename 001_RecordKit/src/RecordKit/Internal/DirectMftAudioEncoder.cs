@@ -152,7 +152,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
     private void WorkerLoop()
     {
         // Initialize MF on this thread (MTA)
-        MFStartup(0x00020070, 0); // MF_VERSION, MFSTARTUP_FULL
+        MFStartup(MF_VERSION, MFSTARTUP_FULL);
 
         try
         {
@@ -220,7 +220,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
 
         try
         {
-            const uint flags = 0x00000041; // SYNCMFT | SORTANDFILTER
+            const uint flags = MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_SORTANDFILTER;
             int hr = MFTEnumEx(
                 MediaFoundationGuids.MFT_CATEGORY_AUDIO_ENCODER,
                 flags,

@@ -672,11 +672,11 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         outputType.SetGUID(in MediaFoundationGuids.MF_MT_MAJOR_TYPE, in MediaFoundationGuids.MFMediaType_Video);
         outputType.SetGUID(in MediaFoundationGuids.MF_MT_SUBTYPE, in MediaFoundationGuids.MFVideoFormat_H264);
         outputType.SetUINT32(in MediaFoundationGuids.MF_MT_AVG_BITRATE, bitrate);
-        outputType.SetUINT32(in MediaFoundationGuids.MF_MT_INTERLACE_MODE, 2); // progressive
+        outputType.SetUINT32(in MediaFoundationGuids.MF_MT_INTERLACE_MODE, MediaFoundationInterop.MFVideoInterlace_Progressive);
         MediaFoundationInterop.SetFrameSize(outputType, _outputWidth, _outputHeight);
         MediaFoundationInterop.SetFrameRate(outputType, _fps, 1);
         MediaFoundationInterop.SetPixelAspectRatio(outputType, 1, 1);
-        outputType.SetUINT32(in MediaFoundationGuids.MF_MT_MPEG2_PROFILE, 100);     // High profile - allows 8x8 transform, CABAC, better compression at the same bitrate
+        outputType.SetUINT32(in MediaFoundationGuids.MF_MT_MPEG2_PROFILE, MediaFoundationInterop.eAVEncH264VProfile_High); // High profile - allows 8x8 transform, CABAC, better compression at the same bitrate
         outputType.SetUINT32(in MediaFoundationGuids.MF_MT_MPEG2_LEVEL, PickH264Level(_outputWidth, _outputHeight, _fps));  // matched to actual macroblocks/sec
         outputType.SetUINT32(in MediaFoundationGuids.MF_MT_VIDEO_PRIMARIES, 2);     // BT.709
         outputType.SetUINT32(in MediaFoundationGuids.MF_MT_TRANSFER_FUNCTION, 5);   // BT.709
@@ -691,7 +691,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         MediaFoundationInterop.MFCreateMediaType(out var inputType);
         inputType.SetGUID(in MediaFoundationGuids.MF_MT_MAJOR_TYPE, in MediaFoundationGuids.MFMediaType_Video);
         inputType.SetGUID(in MediaFoundationGuids.MF_MT_SUBTYPE, in MFVideoFormat_NV12);
-        inputType.SetUINT32(in MediaFoundationGuids.MF_MT_INTERLACE_MODE, 2);
+        inputType.SetUINT32(in MediaFoundationGuids.MF_MT_INTERLACE_MODE, MediaFoundationInterop.MFVideoInterlace_Progressive);
         MediaFoundationInterop.SetFrameSize(inputType, _outputWidth, _outputHeight);
         MediaFoundationInterop.SetFrameRate(inputType, _fps, 1);
         MediaFoundationInterop.SetPixelAspectRatio(inputType, 1, 1);
@@ -1606,7 +1606,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
         try
         {
-            uint flags = 0x47; // SYNCMFT | ASYNCMFT | HARDWARE | SORTANDFILTER
+            uint flags = MediaFoundationInterop.MFT_ENUM_FLAG_SYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_ASYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_HARDWARE | MediaFoundationInterop.MFT_ENUM_FLAG_SORTANDFILTER;
 
             int hr = MediaFoundationInterop.MFTEnumEx(
                 MediaFoundationGuids.MFT_CATEGORY_VIDEO_ENCODER,
@@ -1708,7 +1708,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
             try
             {
-                uint flags = 0x47; // SYNCMFT | ASYNCMFT | HARDWARE | SORTANDFILTER
+                uint flags = MediaFoundationInterop.MFT_ENUM_FLAG_SYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_ASYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_HARDWARE | MediaFoundationInterop.MFT_ENUM_FLAG_SORTANDFILTER;
 
                 int hr = MediaFoundationInterop.MFTEnum2(
                     MediaFoundationGuids.MFT_CATEGORY_VIDEO_ENCODER,
@@ -1816,7 +1816,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         try { type.GetGUID(ref subtypeKey, out Guid subtype); parts.Add(SubtypeName(subtype)); } catch { }
 
         var profileKey = MediaFoundationGuids.MF_MT_MPEG2_PROFILE;
-        try { type.GetUINT32(ref profileKey, out uint profile); parts.Add(profile switch { 66 => "Baseline", 77 => "Main", 100 => "High", _ => $"Profile{profile}" }); } catch { }
+        try { type.GetUINT32(ref profileKey, out uint profile); parts.Add(profile switch { MediaFoundationInterop.eAVEncH264VProfile_Base => "Baseline", MediaFoundationInterop.eAVEncH264VProfile_Main => "Main", MediaFoundationInterop.eAVEncH264VProfile_High => "High", _ => $"Profile{profile}" }); } catch { }
 
         var levelKey = MediaFoundationGuids.MF_MT_MPEG2_LEVEL;
         try { type.GetUINT32(ref levelKey, out uint level); parts.Add($"L{level / 10}.{level % 10}"); } catch { }

@@ -224,7 +224,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
 
     private void WorkerLoop()
     {
-        MediaFoundationInterop.MFStartup(0x00020070u, 0u); // MF_VERSION, MFSTARTUP_FULL
+        MediaFoundationInterop.MFStartup(MediaFoundationInterop.MF_VERSION, MediaFoundationInterop.MFSTARTUP_FULL);
         try
         {
             while (!_disposed)
@@ -294,7 +294,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         }
         else
         {
-            outType.SetUINT32(MediaFoundationGuids.MF_MT_MPEG2_PROFILE, 100);
+            outType.SetUINT32(MediaFoundationGuids.MF_MT_MPEG2_PROFILE, MediaFoundationInterop.eAVEncH264VProfile_High);
             outType.SetUINT32(MediaFoundationGuids.MF_MT_MPEG2_LEVEL,
                 DirectMftVideoEncoder.PickH264Level(_outputWidth, _outputHeight, _fps));
         }
@@ -412,7 +412,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
             static string Rd(Guid key, ref ICodecAPI a)
             {
                 var hr = a.GetValue(ref key, out var v);
-                return hr != 0 ? "n/a" : v.vt == 19 ? v.ulVal.ToString() : $"vt{v.vt}";
+                return hr != 0 ? "n/a" : v.vt == MediaFoundationInterop.VT_UI4 ? v.ulVal.ToString() : $"vt{v.vt}";
             }
 
             _logger.LogInformation(
@@ -730,11 +730,9 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         Marshal.StructureToPtr(outputTypeInfo, outputTypeInfoPtr, false);
         try
         {
-            const uint MFT_ENUM_FLAG_SYNCMFT = 0x00000001, MFT_ENUM_FLAG_ASYNCMFT = 0x00000002,
-                       MFT_ENUM_FLAG_HARDWARE = 0x00000004, MFT_ENUM_FLAG_SORTANDFILTER = 0x00000040;
             var hr = MediaFoundationInterop.MFTEnumEx(
                 MediaFoundationGuids.MFT_CATEGORY_VIDEO_ENCODER,
-                MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_ASYNCMFT | MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SORTANDFILTER,
+                MediaFoundationInterop.MFT_ENUM_FLAG_SYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_ASYNCMFT | MediaFoundationInterop.MFT_ENUM_FLAG_HARDWARE | MediaFoundationInterop.MFT_ENUM_FLAG_SORTANDFILTER,
                 IntPtr.Zero, outputTypeInfoPtr, out var pActivates, out var count);
             if (hr != 0 || count == 0) return null;
             try
