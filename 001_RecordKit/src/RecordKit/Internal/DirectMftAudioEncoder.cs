@@ -427,7 +427,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
         _lastSubmittedPtsTicks = pts;
 
         long frameCount = item.PcmData.Length / _blockAlign;
-        long frameDuration = frameCount * 10_000_000L / _sampleRate;
+        long frameDuration = frameCount * TimeSpan.TicksPerSecond / _sampleRate;
 
         // Discontinuity tracking: a missing stretch of PCM arrives as a PTS gap,
         // which the encoder splices across as if contiguous. The gap itself is
@@ -436,7 +436,7 @@ public sealed class DirectMftAudioEncoder : IDisposable
         if (_expectedPtsTicks >= 0)
         {
             long gap = pts - _expectedPtsTicks;
-            if (gap > 10_000) // > 1ms: more than could plausibly be WASAPI timestamp rounding
+            if (gap > TimeSpan.TicksPerMillisecond) // > 1ms: more than could plausibly be WASAPI timestamp rounding
             {
                 _inputGapCount++;
                 _inputGapTicks += gap;

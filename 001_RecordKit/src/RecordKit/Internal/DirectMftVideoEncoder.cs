@@ -927,7 +927,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             // No CPU conversion needed - just set the presentation time.
             sample = frame.Sample;
             sample.SetSampleTime(relativePts);
-            sample.SetSampleDuration(10_000_000 / _fps);
+            sample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
         }
         else
         {
@@ -951,7 +951,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             MediaFoundationInterop.MFCreateSample(out sample);
             sample.AddBuffer(mediaBuffer);
             sample.SetSampleTime(relativePts);
-            sample.SetSampleDuration(10_000_000 / _fps);
+            sample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
         }
 
         // Feed to encoder. If the encoder is stuck in output-pending state
@@ -1538,7 +1538,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         {
             sample = frame.Sample;
             sample.SetSampleTime(relativePts);
-            sample.SetSampleDuration(10_000_000 / _fps);
+            sample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
         }
         else
         {
@@ -1562,7 +1562,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
             MediaFoundationInterop.MFCreateSample(out sample);
             sample.AddBuffer(mediaBuffer);
             sample.SetSampleTime(relativePts);
-            sample.SetSampleDuration(10_000_000 / _fps);
+            sample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
         }
 
         // Async MFT: ONE ProcessInput per NeedInput, no retry loop.

@@ -453,7 +453,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
         {
             // GPU-resident D3D11 sample — no CPU copy.
             frame.Sample.SetSampleTime(presentationTimeTicks);
-            frame.Sample.SetSampleDuration(10_000_000L / _fps);
+            frame.Sample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
 
             var hrWrite = _writer.WriteSample(0, frame.Sample);
             if (frame.OnRelease != null) frame.OnRelease(frame.Sample);
@@ -493,7 +493,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
             MediaFoundationInterop.MFCreateSample(out var mfSample);
             mfSample.AddBuffer(buffer);
             mfSample.SetSampleTime(presentationTimeTicks);
-            mfSample.SetSampleDuration(10_000_000L / _fps);
+            mfSample.SetSampleDuration(TimeSpan.TicksPerSecond / _fps);
 
             var hrWrite = _writer.WriteSample(0, mfSample);
             Marshal.ReleaseComObject(mfSample);
