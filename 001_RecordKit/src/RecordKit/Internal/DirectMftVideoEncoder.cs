@@ -871,9 +871,9 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
         encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, UIntPtr.Zero);
         encoder.ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM, UIntPtr.Zero);
 
-        encoder.GetOutputStreamInfo(0, out MftInteropHelpers.MFT_OUTPUT_STREAM_INFO output_info);
-        _outputProvidesSamples = (output_info.dwFlags & MFT_OUTPUT_STREAM_PROVIDES_SAMPLES) != 0;
-        _outputBufferSize = output_info.cbSize;
+        encoder.GetOutputStreamInfo(0, out MftInteropHelpers.MFT_OUTPUT_STREAM_INFO outputInfo);
+        _outputProvidesSamples = (outputInfo.dwFlags & MFT_OUTPUT_STREAM_PROVIDES_SAMPLES) != 0;
+        _outputBufferSize = outputInfo.cbSize;
         _inputStreamId = 0;
         _outputStreamId = 0;
 
@@ -1034,7 +1034,7 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
 
         while (true)
         {
-            var desired = new MftInteropHelpers.MFT_OUTPUT_DATA_BUFFER
+            var outputDataBuffer = new MftInteropHelpers.MFT_OUTPUT_DATA_BUFFER
             {
                 dwStreamID = _outputStreamId,
                 dwStatus = 0
@@ -1045,12 +1045,12 @@ public sealed class DirectMftVideoEncoder : IDisposable, IVideoEncoderPipeline
                 MediaFoundationInterop.MFCreateSample(out var allocatedSample);
                 MediaFoundationInterop.MFCreateMemoryBuffer(_outputBufferSize, out var outBuffer);
                 allocatedSample.AddBuffer(outBuffer);
-                desired.pSample = Marshal.GetIUnknownForObject(allocatedSample);
+                outputDataBuffer.pSample = Marshal.GetIUnknownForObject(allocatedSample);
                 Marshal.ReleaseComObject(outBuffer);
                 Marshal.ReleaseComObject(allocatedSample);
             }
 
-            var buffers = new MftInteropHelpers.MFT_OUTPUT_DATA_BUFFER[] { desired };
+            var buffers = new MftInteropHelpers.MFT_OUTPUT_DATA_BUFFER[] { outputDataBuffer };
             int hr = _encoder!.ProcessOutput(0, 1, buffers, out _);
             IMFSample? sample = null;
 

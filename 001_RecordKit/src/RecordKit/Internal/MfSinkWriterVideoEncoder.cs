@@ -409,7 +409,7 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
             var api = ((ICodecAPI)Marshal.GetObjectForIUnknown(pApi));
             Marshal.Release(pApi);
 
-            static string Rd(Guid key, ref ICodecAPI a)
+            static string ReadValue(Guid key, ref ICodecAPI a)
             {
                 var hr = a.GetValue(ref key, out var v);
                 return hr != 0 ? "n/a" : v.vt == MediaFoundationInterop.VT_UI4 ? v.ulVal.ToString() : $"vt{v.vt}";
@@ -417,9 +417,9 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
 
             _logger.LogInformation(
                 "MfSinkWriter rate control: mode={Mode} mean={Mean} max={Max}",
-                Rd(MediaFoundationGuids.CODECAPI_AVEncCommonRateControlMode, ref api),
-                Rd(MediaFoundationGuids.CODECAPI_AVEncCommonMeanBitRate, ref api),
-                Rd(MediaFoundationGuids.CODECAPI_AVEncCommonMaxBitRate, ref api));
+                ReadValue(MediaFoundationGuids.CODECAPI_AVEncCommonRateControlMode, ref api),
+                ReadValue(MediaFoundationGuids.CODECAPI_AVEncCommonMeanBitRate, ref api),
+                ReadValue(MediaFoundationGuids.CODECAPI_AVEncCommonMaxBitRate, ref api));
         }
         catch (Exception ex)
         {
@@ -740,10 +740,10 @@ public sealed class MfSinkWriterVideoEncoder : IDisposable, IVideoEncoderPipelin
                 string? match = null;
                 for (uint i = 0; i < count; i++)
                 {
-                    var pp = Marshal.ReadIntPtr(pActivates, (int)i * IntPtr.Size);
-                    if (pp == IntPtr.Zero) continue;
-                    var activate = (IMFActivate)Marshal.GetObjectForIUnknown(pp);
-                    Marshal.Release(pp);
+                    var pActivate = Marshal.ReadIntPtr(pActivates, (int)i * IntPtr.Size);
+                    if (pActivate == IntPtr.Zero) continue;
+                    var activate = (IMFActivate)Marshal.GetObjectForIUnknown(pActivate);
+                    Marshal.Release(pActivate);
                     try
                     {
                         if (match != null) continue;
