@@ -393,11 +393,11 @@ internal sealed class WindowCoordinateMapper : IInputCoordinateMapper
             }
 
             bool loggedFailure = false;
-            if (firstNoInsets is { } maximizedFailure && !_noInsetsWarned)
+            if (firstNoInsets is { } noInsetsFailure && !_noInsetsWarned)
             {
                 _noInsetsWarned = true;
-                WarnFailure(logger, hwnd, maximizedFailure, null);
-                loggedFailure |= current == maximizedFailure;
+                WarnFailure(logger, hwnd, noInsetsFailure, null);
+                loggedFailure |= current == noInsetsFailure;
             }
 
             if (first is { } firstFailure && !_readFailureWarned)
