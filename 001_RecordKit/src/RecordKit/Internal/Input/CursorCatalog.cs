@@ -210,8 +210,7 @@ internal sealed class CursorCatalog
 
     private static byte[] BuildBitmapInfo(int width, int height, ushort bitCount, int paletteEntries)
     {
-        var size = BitmapInfoHeaderSize + paletteEntries * RgbquadSize;
-        var info = new byte[size];
+        var info = new byte[BitmapInfoHeaderSize + paletteEntries * RgbquadSize];
         var span = info.AsSpan();
         BitConverter.GetBytes((uint)BitmapInfoHeaderSize).CopyTo(span[0..4]);
         BitConverter.GetBytes(width).CopyTo(span[4..8]);

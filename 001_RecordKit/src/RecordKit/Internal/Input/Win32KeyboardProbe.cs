@@ -33,8 +33,7 @@ internal sealed class Win32KeyboardProbe : IKeyboardProbe
         {
             // No window anywhere (e.g. only the desktop is active). Use the
             // calling thread's layout.
-            var layout0 = InputHookInterop.GetKeyboardLayout(0);
-            return new KeyboardFocus(InCurrentProcess: false, Layout: layout0);
+            return new KeyboardFocus(InCurrentProcess: false, Layout: InputHookInterop.GetKeyboardLayout(0));
         }
 
         var focusedTid = InputHookInterop.GetWindowThreadProcessId(focusWindow, out var focusedPid);
