@@ -50,7 +50,7 @@ namespace RecordKit.Internal.Interop
         }
 
         /// <summary>What has been accepted.</summary>
-        public long CapturedTicks => (_framesCaptured * 10_000_000) / _sampleRate;
+        public long CapturedTicks => (_framesCaptured * TimeSpan.TicksPerSecond) / _sampleRate;
 
         /// <summary>
         /// Device time between the first packet and the end of the last: what an uninterrupted
@@ -100,13 +100,13 @@ namespace RecordKit.Internal.Interop
 
             _framesCaptured += numFrames;
             _lastPositionTicks = qpcPosition;
-            _lastPacketTicks = (long)numFrames * 10_000_000 / _sampleRate;
+            _lastPacketTicks = (long)numFrames * TimeSpan.TicksPerSecond / _sampleRate;
             _windowFrames += numFrames;
             if (_windowStartPositionTicks < 0) _windowStartPositionTicks = qpcPosition;
             long windowSpan = qpcPosition + _lastPacketTicks - _windowStartPositionTicks;
             if (windowSpan >= WindowTicks)
             {
-                double c = (double)_windowFrames * 10_000_000 / _sampleRate / windowSpan;
+                double c = (double)_windowFrames * TimeSpan.TicksPerSecond / _sampleRate / windowSpan;
                 WindowCoverage = c;
                 _windowStartPositionTicks = qpcPosition + _lastPacketTicks;
                 _windowFrames = 0;

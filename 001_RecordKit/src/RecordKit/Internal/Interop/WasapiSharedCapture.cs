@@ -48,7 +48,7 @@ internal static class WasapiSharedCapture
             client.Initialize(
                 AUDCLNT_SHAREMODE.AUDCLNT_SHAREMODE_SHARED,
                 streamFlags,
-                hnsBufferDuration: 10000000,
+                hnsBufferDuration: TimeSpan.TicksPerSecond,
                 hnsPeriodicity: 0,
                 formatPtr,
                 IntPtr.Zero);
