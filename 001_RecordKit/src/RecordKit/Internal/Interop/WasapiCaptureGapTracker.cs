@@ -100,7 +100,7 @@ namespace RecordKit.Internal.Interop
 
             _framesCaptured += numFrames;
             _lastPositionTicks = qpcPosition;
-            _lastPacketTicks = (long)numFrames * TimeSpan.TicksPerSecond / _sampleRate;
+            _lastPacketTicks = numFrames * TimeSpan.TicksPerSecond / _sampleRate;
             _windowFrames += numFrames;
             if (_windowStartPositionTicks < 0) _windowStartPositionTicks = qpcPosition;
             long windowSpan = qpcPosition + _lastPacketTicks - _windowStartPositionTicks;
