@@ -610,7 +610,7 @@ namespace RecordKit.Recorders.Camera
         // Test seam — uses the same fire-once gate the real watchdog path uses.
         internal void InjectTerminalFailureForTest()
         {
-            FireStallOnce(StallReason.MediaCaptureFailed, unchecked((int)0x80004005), "test-injected camera failure");
+            FireStallOnce(StallReason.MediaCaptureFailed, unchecked((int)CameraFailureCodes.Unspecified), "test-injected camera failure");
         }
 
         // Test-only: make the camera reader stop never settle within a 500 ms

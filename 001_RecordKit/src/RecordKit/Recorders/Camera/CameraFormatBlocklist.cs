@@ -26,8 +26,8 @@ internal static class CameraFormatBlocklist
     {
         // A failure that delivered frames, or ended with 0xC00D3EA2, says nothing about the format. Busy or
         // denied errors don't either — except 0xC00D36B4, which is still counted.
-        if (subtype is null || framesDelivered != 0 || code == 0xC00D3EA2u) return FormatFailureVerdict.None;
-        if (code != 0xC00D36B4u && CameraFailureCodes.IsBusyOrDenied(code, message)) return FormatFailureVerdict.None;
+        if (subtype is null || framesDelivered != 0 || code == CameraFailureCodes.DeviceLost) return FormatFailureVerdict.None;
+        if (code != CameraFailureCodes.InvalidMediaType && CameraFailureCodes.IsBusyOrDenied(code, message)) return FormatFailureVerdict.None;
 
         // An MJPG failure counts against MJPG unless it is blocked already; another format failing while MJPG
         // is blocked shows MJPG wasn't the cause, so the block is lifted.
