@@ -743,7 +743,7 @@ internal sealed class CameraFrameSource : IVideoFrameSource, IAsyncDisposable
 
             if (wallGapMs > StallWallClockGapMs && count > StallDetectionWarmupFrames)
             {
-                double tsGapMs = count > 1 ? (timestampTicks - _prevTimestampTicks) / 10_000d : 0;
+                double tsGapMs = count > 1 ? (timestampTicks - _prevTimestampTicks) / (double)TimeSpan.TicksPerMillisecond : 0;
                 double acquireMs = (acquireEnd - wallClockNow) * 1000d / Stopwatch.Frequency;
                 ThreadPool.GetAvailableThreads(out int workers, out int io);
                 ThreadPool.GetMaxThreads(out int maxWorkers, out int maxIo);
@@ -751,9 +751,9 @@ internal sealed class CameraFrameSource : IVideoFrameSource, IAsyncDisposable
             }
             else if (count <= InitialFrameLogCount || count % PeriodicFrameLogModulus == 0)
             {
-                double tsGapMs = count > 1 ? (timestampTicks - _prevTimestampTicks) / 10_000d : 0;
+                double tsGapMs = count > 1 ? (timestampTicks - _prevTimestampTicks) / (double)TimeSpan.TicksPerMillisecond : 0;
                 double acquireMs = (acquireEnd - wallClockNow) * 1000d / Stopwatch.Frequency;
-                _logger.LogInformation("Camera frame {Count}: ts={TimestampMs:F1}ms, wallGap={WallGapMs:F1}ms, tsGap={TsGapMs:F1}ms, acquireMs={AcquireMs:F1}", count, timestampTicks / 10_000d, wallGapMs, tsGapMs, acquireMs);
+                _logger.LogInformation("Camera frame {Count}: ts={TimestampMs:F1}ms, wallGap={WallGapMs:F1}ms, tsGap={TsGapMs:F1}ms, acquireMs={AcquireMs:F1}", count, timestampTicks / (double)TimeSpan.TicksPerMillisecond, wallGapMs, tsGapMs, acquireMs);
             }
 
             _prevWallClockTicks = wallClockNow;

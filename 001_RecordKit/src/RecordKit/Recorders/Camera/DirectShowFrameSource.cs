@@ -261,14 +261,14 @@ internal sealed class DirectShowFrameSource : IVideoFrameSource, IAsyncDisposabl
     private void LogFrameDiagnostics(long? sampleTimeTicks, long arrivalTicks, TimeSpan emitted)
     {
         var count = ++_frameCount;
-        var wallGapMs = _prevArrivalTicks > 0 ? (arrivalTicks - _prevArrivalTicks) / 10_000.0 : 0.0;
-        var lagMs = (Stopwatch.GetElapsedTime(0).Ticks - arrivalTicks) / 10_000.0;
+        var wallGapMs = _prevArrivalTicks > 0 ? (arrivalTicks - _prevArrivalTicks) / (double)TimeSpan.TicksPerMillisecond : 0.0;
+        var lagMs = (Stopwatch.GetElapsedTime(0).Ticks - arrivalTicks) / (double)TimeSpan.TicksPerMillisecond;
 
         // The gap between device timestamps, when the sample carries one.
         double? tsGapMs = null;
         if (sampleTimeTicks is { } ticks)
         {
-            if (_havePrevSample) tsGapMs = (ticks - _prevSampleTicks) / 10_000.0;
+            if (_havePrevSample) tsGapMs = (ticks - _prevSampleTicks) / (double)TimeSpan.TicksPerMillisecond;
             _prevSampleTicks = ticks;
             _havePrevSample = true;
         }
@@ -277,7 +277,7 @@ internal sealed class DirectShowFrameSource : IVideoFrameSource, IAsyncDisposabl
         var isGap = wallGapMs > StallWallClockGapMs && count > 1;
         if (!isGap && count > InitialFrameLogCount && count % PeriodicFrameLogModulus != 0) return;
 
-        var ts = sampleTimeTicks is { } t ? (t / 10_000.0).ToString("F1") : "none";
+        var ts = sampleTimeTicks is { } t ? (t / (double)TimeSpan.TicksPerMillisecond).ToString("F1") : "none";
         var tsGap = tsGapMs?.ToString("F1") ?? "n/a";
         if (isGap)
             _logger.LogWarning("DirectShow camera gap! frame {Count}: wallGap={WallGapMs:F1}ms, tsGap={TsGap}ms, rawPts={RawMs}ms, emitted={EmittedMs:F1}ms, lag={LagMs:F1}ms",
@@ -328,7 +328,7 @@ internal sealed class DirectShowFrameSource : IVideoFrameSource, IAsyncDisposabl
                 "Camera clock REJECTED for '{Camera}' ({Reason}) — timing frames on arrival instead. {Explain} samples={Samples}, observed={Observed:F2}s, rate={Rate:F4}x wall clock (tolerance {RateTol:P0}), offsetSpread={Spread:F1}ms (tolerance {SpreadTol:F0}ms). Video stays in sync with audio; frame pacing carries a few ms of delivery jitter.",
                 _cameraName, verdict.Rejection,
                 ExplainRejection(verdict.Rejection), verdict.Samples, verdict.ObservedSeconds, verdict.RateRatio,
-                0.08, verdict.OffsetSpreadMs, CameraClockValidator.MaxOffsetSpread.TotalMilliseconds);
+                CameraClockValidator.MaxRateDeviation, verdict.OffsetSpreadMs, CameraClockValidator.MaxOffsetSpread.TotalMilliseconds);
         }
     }
 
