@@ -256,8 +256,7 @@ internal sealed class CameraFrameSource : IVideoFrameSource, IAsyncDisposable
             // enumerated from its video device controller.
             if (sharedMediaCapture == null)
             {
-                var targetResolution = quality.GetCameraResolution();
-                await SetVideoPropertiesAsync(targetResolution, camera);
+                await SetVideoPropertiesAsync(quality.GetCameraResolution(), camera);
             }
             else
             {

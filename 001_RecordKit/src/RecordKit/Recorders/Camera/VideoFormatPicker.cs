@@ -89,7 +89,7 @@ internal static class VideoFormatPicker
         // Resolution first: the smallest mode at or above the target, otherwise the largest
         // mode offered. Then frame rate, then subtype, then exact frame rate.
         var inLowerTier = working
-            .Where(p => (long)p.Width >= targetWidth && p.Height >= targetHeight)
+            .Where(p => p.Width >= targetWidth && p.Height >= targetHeight)
             .ToList();
         var ordered = inLowerTier.Count > 0
             ? inLowerTier.OrderBy(Area)
