@@ -74,7 +74,7 @@ internal static class VideoFormatPicker
         {
             // Drop a resolution when every mode at its top frame rate is a YUY2 mode whose
             // payload exceeds the USB bandwidth; keep everything if nothing would remain.
-            var keptYuy2 = working
+            var withinUsbBandwidth = working
                 .GroupBy(p => (p.Width, p.Height))
                 .Where(size =>
                 {
@@ -83,16 +83,16 @@ internal static class VideoFormatPicker
                 })
                 .SelectMany(size => size)
                 .ToList();
-            if (keptYuy2.Count > 0) working = keptYuy2;
+            if (withinUsbBandwidth.Count > 0) working = withinUsbBandwidth;
         }
 
         // Resolution first: the smallest mode at or above the target, otherwise the largest
         // mode offered. Then frame rate, then subtype, then exact frame rate.
-        var inLowerTier = working
+        var atOrAboveTarget = working
             .Where(p => p.Width >= targetWidth && p.Height >= targetHeight)
             .ToList();
-        var ordered = inLowerTier.Count > 0
-            ? inLowerTier.OrderBy(Area)
+        var ordered = atOrAboveTarget.Count > 0
+            ? atOrAboveTarget.OrderBy(Area)
             : working.OrderByDescending(Area);
         return ordered.ThenByDescending(NominalFps).ThenBy(SubtypeRank).ThenByDescending(Fps).First();
     }
