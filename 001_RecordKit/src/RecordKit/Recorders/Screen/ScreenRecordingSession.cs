@@ -32,9 +32,9 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
     private Task? _outStallTask;
     private RecordingTimelineBoundedRetimer<RefCounted<VideoFrame>>? _retimer;
     private FrameRepeater<RefCounted<VideoFrame>>? _frameRepeater;
-    private StreamSegmenter? _directMftStreamSegmenter;
+    private StreamSegmenter? _videoSegmenter;
     private BackgroundFileWriter? _segmentWriter;
-    private Stream? _directMftFragInterceptStream;
+    private Stream? _muxerOutput;
 
     private TaskCompletionSource? _firstFrameTcs;
     private int _stopping;
@@ -280,16 +280,16 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
             _videoEncoder.Dispose();
             _videoEncoder = null;
 
-            _directMftFragInterceptStream?.Dispose();
-            _directMftFragInterceptStream = null;
+            _muxerOutput?.Dispose();
+            _muxerOutput = null;
 
-            if (_directMftStreamSegmenter is not null)
+            if (_videoSegmenter is not null)
             {
-                _directMftStreamSegmenter.Flush();
-                _directMftStreamSegmenter.InitSegmentReady -= OnInitSegmentReady;
-                _directMftStreamSegmenter.MediaSegmentReady -= OnMediaSegmentReady;
-                _directMftStreamSegmenter.Dispose();
-                _directMftStreamSegmenter = null;
+                _videoSegmenter.Flush();
+                _videoSegmenter.InitSegmentReady -= OnInitSegmentReady;
+                _videoSegmenter.MediaSegmentReady -= OnMediaSegmentReady;
+                _videoSegmenter.Dispose();
+                _videoSegmenter = null;
             }
 
             _segmentWriter?.DrainAndStop();
@@ -319,18 +319,18 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
         int encInputH = _screenFrameSource.DownscaleTo.HasValue ? encodeHeight : captureHeight;
 
         // Direct MF encoder with fragcb intercept for fragmented MP4 segments
-        _directMftStreamSegmenter = new StreamSegmenter(_loggerFactory.CreateLogger<StreamSegmenter>().WithRole("screen"));
-        _directMftStreamSegmenter.InitSegmentReady += OnInitSegmentReady;
-        _directMftStreamSegmenter.MediaSegmentReady += OnMediaSegmentReady;
+        _videoSegmenter = new StreamSegmenter(_loggerFactory.CreateLogger<StreamSegmenter>().WithRole("screen"));
+        _videoSegmenter.InitSegmentReady += OnInitSegmentReady;
+        _videoSegmenter.MediaSegmentReady += OnMediaSegmentReady;
 
-        _directMftFragInterceptStream = _directMftStreamSegmenter.CreateInterceptStream();
+        _muxerOutput = _videoSegmenter.CreateInterceptStream();
 
         // 帧率：显式 TargetFps 优先；否则编码器以 30 初始化
         int encoderFps = TargetFps ?? 30;
         uint bitrate = DirectMftVideoEncoder.PickScreenBitrate(encodeWidth, encodeHeight);
 
         _videoEncoder = await VideoEncoderFactory.CreateAsync(
-            _loggerFactory, _directMftFragInterceptStream,
+            _loggerFactory, _muxerOutput,
             encInputW, encInputH, encodeWidth, encodeHeight, encoderFps, bitrate,
             _screenFrameSource.ReturnFrameBuffer,
             _screenFrameSource.D3DDevice,
@@ -405,8 +405,8 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
         // Handle release (sample release OR buffer return) is deferred into the handle so
         // two consumers can share via AddRef. If the retimer or repeater isn't ready yet
         // (StartAsync race), release immediately on the capture thread.
-        var frh = _frameRepeater;
-        if (frh is not null && _retimer is not null && _videoEncoder is not null)
+        var repeater = _frameRepeater;
+        if (repeater is not null && _retimer is not null && _videoEncoder is not null)
         {
             var sample = frame.Sample;
             var sampleRelease = frame.SampleRelease;
@@ -424,7 +424,7 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
                 if (sample is not null) sampleRelease?.Invoke(sample);
                 else if (frameData is not null) _screenFrameSource?.ReturnFrameBuffer(frameData);
             });
-            frh.Append(handle, sysTime);
+            repeater.Append(handle, sysTime);
         }
         else
         {
@@ -649,20 +649,20 @@ internal sealed class ScreenRecordingSession : IRecordingSession, IFrameTimestam
             _videoEncoder = null;
         }
 
-        try { _directMftFragInterceptStream?.Dispose(); }
+        try { _muxerOutput?.Dispose(); }
         catch (Exception ex) { _logger.LogWarning(ex, "ScreenRecordingSession: intercept stream dispose failed"); }
-        _directMftFragInterceptStream = null;
+        _muxerOutput = null;
 
-        if (_directMftStreamSegmenter is not null)
+        if (_videoSegmenter is not null)
         {
             try
             {
-                _directMftStreamSegmenter.InitSegmentReady -= OnInitSegmentReady;
-                _directMftStreamSegmenter.MediaSegmentReady -= OnMediaSegmentReady;
-                _directMftStreamSegmenter.Dispose();
+                _videoSegmenter.InitSegmentReady -= OnInitSegmentReady;
+                _videoSegmenter.MediaSegmentReady -= OnMediaSegmentReady;
+                _videoSegmenter.Dispose();
             }
             catch (Exception ex) { _logger.LogWarning(ex, "ScreenRecordingSession: segmenter dispose failed"); }
-            _directMftStreamSegmenter = null;
+            _videoSegmenter = null;
         }
 
         if (_segmentWriter is not null)
