@@ -234,13 +234,13 @@ internal sealed partial class SystemAudioSession : IDisposable
 
         // Drift is only meaningful when audio was arriving around this packet
         // or the packet lies before the expected position.
-        var lateness = arriving || buffer.PresentationTime < expected;
-        if (lateness)
+        var continuesStream = arriving || buffer.PresentationTime < expected;
+        if (continuesStream)
         {
             TrackDrift(expected - buffer.PresentationTime);
         }
 
-        filler.Process(buffer, stream.Append, lateness);
+        filler.Process(buffer, stream.Append, continuesStream);
     }
 
     private static bool IsPlausiblePosition(TimeSpan position, TimeSpan arrival, bool timestampError)
