@@ -139,12 +139,11 @@ internal sealed class MicrophoneSession : IDisposable
             _logger.LogInformation("Audio gap filling is disabled. Lost capture will be spliced together and the track's sample durations stretched over it, which players resolve differently.");
         }
 
-        RecordingTimelineBoundedAudioStream audioStream = _audioStream;
         _delayLine = AudioDelay > TimeSpan.Zero
             ? new AudioDelayLine(
                 AudioDelay,
                 () => System.Diagnostics.Stopwatch.GetElapsedTime(0),
-                audioStream.Append)
+                _audioStream.Append)
             : null;
 
         if (_delayLine != null)

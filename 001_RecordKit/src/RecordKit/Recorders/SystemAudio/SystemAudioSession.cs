@@ -125,9 +125,8 @@ internal sealed partial class SystemAudioSession : IDisposable
         _audioEncoder.OnEncodedSample = (aacData, pts) => _audioMuxer.WriteSample(aacData, pts);
 
         // Use the same timeline as video to avoid offset issues.
-        var timeline = _timeline;
         _audioFormat = new Internal.AudioFormat((int)encoderSampleRate, (int)channels, 16);
-        _audioStream = new RecordingTimelineBoundedAudioStream(timeline, capacity: 3,
+        _audioStream = new RecordingTimelineBoundedAudioStream(_timeline, capacity: 3,
             handler: OnAudioStreamEmit);
         _lastArrival = Stopwatch.GetElapsedTime(0);
         _gapFiller = FillCaptureGaps
