@@ -602,7 +602,7 @@ public sealed class RKBasicRecorder : IAsyncDisposable
 
     private async Task AbortCoreAsync(AbortReason reason, Exception? cause, string? message, int? hresult)
     {
-        if (reason == AbortReason.CameraFailed && hresult == unchecked((int)0xC00D3EA2))
+        if (reason == AbortReason.CameraFailed && hresult == CameraFrameSource.DeviceLostHResultSigned)
             _logger.LogWarning(cause, "RKBasicRecorder: aborting — {Reason} ({Msg})", reason, message);
         else
             _logger.LogError(cause, "RKBasicRecorder: aborting — {Reason} ({Msg})", reason, message);

@@ -291,7 +291,7 @@ internal sealed class SystemAudioSource : IDisposable
 
                 // SILENT = the driver flag that lets a capture client skip writing
                 // a zeroed buffer.
-                bool silent = (flags & 2) != 0;
+                bool silent = (flags & (uint)AUDCLNT_BUFFERFLAGS.AUDCLNT_BUFFERFLAGS_SILENT) != 0;
                 byte[] outputData = WasapiSharedCapture.ReadPacket(
                     buffer, numFramesRead, silent, _srcChannels, _srcBytesPerSample, _channels);
 
@@ -302,7 +302,7 @@ internal sealed class SystemAudioSource : IDisposable
                     TimestampTicks = (long)qpcPosition,
                     ArrivalTicks = pollTicks,
                     IsSilence = silent,
-                    TimestampError = (flags & 4) != 0,
+                    TimestampError = (flags & (uint)AUDCLNT_BUFFERFLAGS.AUDCLNT_BUFFERFLAGS_TIMESTAMP_ERROR) != 0,
                 };
 
                 try
