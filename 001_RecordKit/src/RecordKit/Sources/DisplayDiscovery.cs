@@ -282,7 +282,7 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                     ? null
                     : targetName.monitorFriendlyDeviceName;
 
-                string? path2 = string.IsNullOrEmpty(targetName.monitorDevicePath)
+                string? devicePath = string.IsNullOrEmpty(targetName.monitorDevicePath)
                     ? null
                     : targetName.monitorDevicePath;
 
@@ -298,7 +298,7 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                 };
                 if (DisplayConfigGetDeviceInfo(ref sourceName) != 0) continue;
 
-                result[sourceName.viewGdiDeviceName] = (friendly, isBuiltIn, path2);
+                result[sourceName.viewGdiDeviceName] = (friendly, isBuiltIn, devicePath);
             }
         }
         catch (Exception ex)
