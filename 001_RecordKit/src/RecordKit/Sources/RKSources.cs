@@ -83,17 +83,17 @@ public sealed class RKSources : IDisposable
 	/// </summary>
 	public async Task InitializeAsync(CancellationToken ct = default)
 	{
-		var initBoth = await Task.WhenAll(
+		var initResults = await Task.WhenAll(
 			SafeInitAsync(_cameras.InitializeAsync, "cameras", ct),
 			SafeInitAsync(_microphones.InitializeAsync, "microphones", ct),
 			SafeInitAsync(_displays.InitializeAsync, "displays", ct),
 			SafeInitAsync(_windows.InitializeAsync, "windows", ct));
 
 		_logger.LogInformation("RKSources initialised: cameras={C}, microphones={M}, displays={D}, windows={W}",
-			initBoth[0] ? "ok" : "failed",
-			initBoth[1] ? "ok" : "failed",
-			initBoth[2] ? "ok" : "failed",
-			initBoth[3] ? "ok" : "failed");
+			initResults[0] ? "ok" : "failed",
+			initResults[1] ? "ok" : "failed",
+			initResults[2] ? "ok" : "failed",
+			initResults[3] ? "ok" : "failed");
 	}
 
 	private async Task<bool> SafeInitAsync(Func<CancellationToken, Task> init, string name, CancellationToken ct)
