@@ -75,15 +75,15 @@ public sealed class RKUserPreferred
 	{
 		// Entries whose Id or (non-null) SerialNumber matches are removed; the list is capped at MruCap.
 		// Manual implementation is due to the non-null serialNumber condition above.
-		var updatedDisplayPreferences = new DisplayPreference(displayId, serialNumber);
+		var newPreference = new DisplayPreference(displayId, serialNumber);
 		var currentDisplayPreferences = DisplayPreferences;
 		var updated = new List<DisplayPreference>(currentDisplayPreferences.Count + 1)
 		{
-			updatedDisplayPreferences // Insert at front
+			newPreference // Insert at front
 		};
 		foreach (var pref in currentDisplayPreferences)
 		{
-			if (pref.Id == updatedDisplayPreferences.Id || (pref.SerialNumber != null && pref.SerialNumber == updatedDisplayPreferences.SerialNumber))
+			if (pref.Id == newPreference.Id || (pref.SerialNumber != null && pref.SerialNumber == newPreference.SerialNumber))
 				continue;
 			updated.Add(pref);
 			if (updated.Count >= MruCap) break;
