@@ -324,11 +324,11 @@ internal static class DirectShowInterop
     public static string SubtypeName(Guid sub)
     {
         var b = sub.ToByteArray();
-        var pkOk =
+        var hasFourccBaseGuid =
             b[4] == 0 && b[5] == 0 && b[6] == 0x10 && b[7] == 0 &&
             b[8] == 0x80 && b[9] == 0 && b[10] == 0 && b[11] == 0xaa &&
             b[12] == 0 && b[13] == 0x38 && b[14] == 0x9b && b[15] == 0x71;
-        if (pkOk)
+        if (hasFourccBaseGuid)
         {
             var chars = new char[4];
             for (int i = 0; i < 4; i++)
