@@ -131,14 +131,13 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                         ? "Primary Display"
                         : $"Display {i + 1}";
 
-                var snapshot = new DisplaySnapshot(
+                nextSnapshot[id] = new DisplaySnapshot(
                     Name: name,
                     Bounds: bounds,
                     ScaleFactor: scale,
                     IsPrimary: looksPrimary,
                     IsBuiltIn: isBuiltIn,
                     Serial: serial);
-                nextSnapshot[id] = snapshot;
 
                 if (_all.TryGetValue(id, out var existing))
                 {
@@ -267,8 +266,7 @@ internal sealed class DisplayDiscovery : ISourceDiscovery<ulong, RKDisplay>, IDi
                     },
                 };
 
-                int nameResult = DisplayConfigGetDeviceInfo(ref targetName);
-                if (nameResult != 0) continue;
+                if (DisplayConfigGetDeviceInfo(ref targetName) != 0) continue;
 
                 bool isBuiltIn = targetName.outputTechnology switch
                 {

@@ -245,10 +245,9 @@ internal sealed class MicrophoneDiscovery
         // Subscribe + initial mute poll.
         try
         {
-            var sub = _volumeHost.Subscribe(info.Id, muted => RecordKit.Sources.Internal.DispatcherExtensions.MarshalAndRun(_dispatcher, _logger,
+            _volumeSubscriptions[info.Id] = _volumeHost.Subscribe(info.Id, muted => RecordKit.Sources.Internal.DispatcherExtensions.MarshalAndRun(_dispatcher, _logger,
                 "MicrophoneDiscovery.MuteChanged",
                 () => mic.IsMuted = muted));
-            _volumeSubscriptions[info.Id] = sub;
             try { mic.IsMuted = _volumeHost.GetMute(info.Id); }
             catch (Exception ex) { _logger.LogDebug(ex, "Initial mute poll failed for {Id}", info.Id); }
         }
